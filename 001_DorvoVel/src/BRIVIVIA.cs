@@ -195,9 +195,9 @@ namespace DorvoVel
             CmsProcessableByteArray content = new CmsProcessableByteArray(hash);
 
 
-            // Generate takes the decoded bytes wrapped in CmsProcessableByteArray; the generator
-            // holds only the certificate store added above.
-            this.signedData = generator.Generate(content);
+            // Generate takes the decoded bytes wrapped in CmsProcessableByteArray and encapsulates
+            // them; the generator holds only the certificate store added above.
+            this.signedData = generator.Generate(content, true);
 
            
             Console.Out.WriteLine("signedData.getEncoded() = " + Util.byteArrayToHexString(signedData.GetEncoded()));

@@ -13,6 +13,9 @@ using System.Text;
 using PCSC;
 using PCSC.Iso7816;
 using System.Security.Cryptography.X509Certificates;
+using System.Collections;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Security;
 
 namespace DorvoVel
 {
@@ -564,9 +567,34 @@ namespace DorvoVel
             return signedData;
         }
 
+        /// <summary>
+        /// dataToVerify is the base64 of a CMS SignedData, the form BRIVIVIA.sign returns. True only
+        /// when it has signers and each signature verifies with the certificate's public key; false
+        /// for a CMS without signers and for anything that is not such a CMS.
+        /// </summary>
         public bool verify(String dataToVerify, X509Certificate cert)
         {
-            return false;
+            try
+            {
+                CmsSignedData signedData = new CmsSignedData(Convert.FromBase64String(dataToVerify));
+                ICollection signers = signedData.GetSignerInfos().GetSigners();
+                Org.BouncyCastle.X509.X509Certificate bcCert = DotNetUtilities.FromX509Certificate(cert);
+
+                if (signers.Count == 0)
+                    return false;
+                foreach (SignerInformation signer in signers)
+                {
+                    if (!signer.Verify(bcCert))
+                        return false;
+                }
+                return true;
+            }
+            catch (Exception e)
+            {
+                Console.Out.WriteLine("Exception: " + e.Message);
+                Console.Out.WriteLine("StackTrace: " + e.StackTrace);
+                return false;
+            }
         }
 
         /// <summary>
