@@ -7,7 +7,7 @@
 #   stubs/card.sh stop            the card, and pcscd when this script started it
 set -u
 root=$(cd "$(dirname "$0")/.." && pwd)
-run="$root/run"
+run="${BRIVIVIA_RUN:-$root/run}"
 mkdir -p "$run"
 
 eject() {

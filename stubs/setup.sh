@@ -1,12 +1,18 @@
 #!/usr/bin/env bash
-# Makes the stand-ins' data under run/ when it is missing (nothing here is committed):
+# Makes the stand-ins' data under run/ (or $BRIVIVIA_RUN) when it is missing (nothing here is committed):
 #   run/pki   a test CA and two RSA key pairs with their certificates, made with openssl:
 #             "Juan Perez (FIRMA)" and "Juan Perez (AUTENTICACION)"
 #   run/card  the virtual card's data folder: stubs/card-data plus the two certificates (DER)
+#   run/softhsm  SoftHSM2's configuration and token "BRIVIVIA" (SO PIN 12345678, user PIN 1234) with both
+#             key pairs and certificates imported by pkcs11-tool, each pair under its own CKA_ID; it stands
+#             in for the card's PKCS#11 module
+#   run/lib/asepkcs.dll  a link to SoftHSM2's library under the module's name (for LD_LIBRARY_PATH)
+# Use it with: export SOFTHSM2_CONF=run/softhsm/softhsm2.conf LD_LIBRARY_PATH=run/lib
 set -eu
 root=$(cd "$(dirname "$0")/.." && pwd)
-pki="$root/run/pki"
-card="$root/run/card"
+run="${BRIVIVIA_RUN:-$root/run}"
+pki="$run/pki"
+card="$run/card"
 
 if [ ! -f "$pki/autenticacion.crt" ]; then
   mkdir -p "$pki"
@@ -15,7 +21,7 @@ if [ ! -f "$pki/autenticacion.crt" ]; then
   n=1
   for who in firma autenticacion; do
     subject="Juan Perez ($(echo "$who" | tr a-z A-Z))"
-    openssl req -newkey rsa:2048 -nodes -keyout "$who.key" -out "$who.csr" -subj "/CN=$subject/O=BRIVIVIA" 2>/dev/null
+    openssl req -newkey rsa:2048 -nodes -keyout "$who.key" -out "$who.csr" -subj "/O=BRIVIVIA/CN=$subject" 2>/dev/null
     printf 'keyUsage=critical,digitalSignature,nonRepudiation,keyEncipherment\n' > "$who.ext"
     openssl x509 -req -in "$who.csr" -CA ca.crt -CAkey ca.key -set_serial "$n" -days 3650 -extfile "$who.ext" -out "$who.crt" 2>/dev/null
     openssl x509 -in "$who.crt" -outform DER -out "$who.der"
@@ -28,4 +34,23 @@ if [ ! -f "$card/datos.txt" ]; then
   cp "$root"/stubs/card-data/* "$card/"
   cp "$pki/firma.der" "$card/cert0.der"
   cp "$pki/autenticacion.der" "$card/cert1.der"
+fi
+
+hsm="$run/softhsm"
+lib=/usr/lib/softhsm/libsofthsm2.so
+mkdir -p "$run/lib"
+ln -sf "$lib" "$run/lib/asepkcs.dll"
+if [ ! -f "$hsm/softhsm2.conf" ]; then
+  mkdir -p "$hsm/tokens"
+  printf 'directories.tokendir = %s/tokens\nobjectstore.backend = file\nlog.level = ERROR\n' "$hsm" > "$hsm/softhsm2.conf"
+  export SOFTHSM2_CONF="$hsm/softhsm2.conf"
+  softhsm2-util --init-token --free --label BRIVIVIA --so-pin 12345678 --pin 1234 > /dev/null
+  for who in firma autenticacion; do
+    id=$(printf '%s' "$who" | tr a-z A-Z | od -An -tx1 | tr -d ' \n')
+    label="Juan Perez ($(echo "$who" | tr a-z A-Z))"
+    pkcs11-tool --module "$lib" --token-label BRIVIVIA --login --pin 1234 --write-object "$pki/$who.key" \
+      --type privkey --id "$id" --label "$label" > /dev/null
+    pkcs11-tool --module "$lib" --token-label BRIVIVIA --login --pin 1234 --write-object "$pki/$who.der" \
+      --type cert --id "$id" --label "$label" > /dev/null
+  done
 fi

@@ -6,9 +6,7 @@ namespace AdministradorDeBRIVIVIA
     using System.Windows.Forms;
     using DorvoVel;
     using pkcsharp11;
-    using pkcsharp11.Mechanisms;
     using pkcsharp11.Objects;
-    using pkcsharp11.Parameters;
     using pkcsharp11.Wrapper;
 
     public class ChangeUserPin : Form

@@ -293,8 +293,8 @@ namespace AdministradorDeBRIVIVIA
                 foreach (PKCS11Object po in foundObjects)
                 {
                     Data data = po as Data;
-                    if (((object)data.Label).ToString() == "PIN habitante" && data.Token == true &&
-                        data.Private == true)
+                    if (((object)data.Label).ToString() == "PIN habitante" && data.Token.Value == true &&
+                        data.Private.Value == true)
                     {
                         lastPIN = data;
                         break;
