@@ -40,7 +40,7 @@ namespace AdministradorDeBRIVIVIA
             BRIVIVIAManagerLiteGUI.Platform instPlatform;
             instPlatform = BRIVIVIAManagerLiteGUI.GetPlatform();
             
-            if (instPlatform == BRIVIVIAManagerLiteGUI.Platform.X32)
+            if (instPlatform == BRIVIVIAManagerLiteGUI.Platform.X86)
             {
                 platform = "32 bits";
             } 

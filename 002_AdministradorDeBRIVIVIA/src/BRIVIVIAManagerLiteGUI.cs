@@ -824,7 +824,7 @@ namespace AdministradorDeBRIVIVIA
 
             } catch (TokenException ex) {
                 String showMsg = ex.Message;
-                if(ex.ErrorCode == CKR.GENERAL_ERROR)
+                if(ex.ErrorCode == CKR.CKR_GENERAL_ERROR)
                 {
                     showMsg = "Error Genérico.\nEs probable que no tenga instalado los drivers de ningún lector de tarjetas inteligentes.\nDe ser así, instale los drivers de su lector de tarjetas para continuar.";
                 }
@@ -1155,7 +1155,7 @@ namespace AdministradorDeBRIVIVIA
                 }
             } catch (TokenException ex) {
                 String token_data_msg = "\n\nInformación extra de BRIVIVIA insertada:\n";
-                if (ex.ErrorCode == CKR.TOKEN_NOT_RECOGNIZED)
+                if (ex.ErrorCode == CKR.CKR_TOKEN_NOT_RECOGNIZED)
                 {
                     systemTrayNotifyIcon.Icon = new Icon(global::AdministradorDeBRIVIVIA.Properties.Resources.
                             CIPElogoSysTrayError,
@@ -1627,7 +1627,7 @@ namespace AdministradorDeBRIVIVIA
 
                         if (!this.loggedInAsUser)
                         {
-                            this.loginPINDialog = new LoginPINDialog(this.session, UserType.User, this.numberOfUserPINRetries);
+                            this.loginPINDialog = new LoginPINDialog(this.session, UserType.CKU_USER, this.numberOfUserPINRetries);
                             if (this.loginPINDialog.ShowDialog() == DialogResult.OK)
                                 this.loggedInAsUser = true;
                             else
@@ -1741,7 +1741,7 @@ namespace AdministradorDeBRIVIVIA
         private void propertiesKeyEventHandler (Object sender, EventArgs e)
         {
             if (!this.loggedInAsUser) {
-                this.loginPINDialog = new LoginPINDialog (this.session, UserType.User, this.numberOfUserPINRetries);
+                this.loginPINDialog = new LoginPINDialog (this.session, UserType.CKU_USER, this.numberOfUserPINRetries);
                 if (this.loginPINDialog.ShowDialog () == DialogResult.OK)
                     this.loggedInAsUser = true;
                 else
@@ -1756,7 +1756,7 @@ namespace AdministradorDeBRIVIVIA
                                                  UTF8Encoding.UTF8.GetString (cer.Id.Value, 0, cer.Id.Value.Length);
 
                         PKCS11Attribute [] attrTemplate = new PKCS11Attribute [] {
-                            new ObjectClassAttribute (CKO.PRIVATE_KEY),
+                            new ObjectClassAttribute (CKO.CKO_PRIVATE_KEY),
                             cer.Id
                         };
 
@@ -1792,7 +1792,7 @@ namespace AdministradorDeBRIVIVIA
 
             try {
                 PKCS11Attribute[] attrTemplate = new PKCS11Attribute[] {
-                    new ObjectClassAttribute(pkcsharp11.Wrapper.CKO.CERTIFICATE)
+                    new ObjectClassAttribute(pkcsharp11.Wrapper.CKO.CKO_CERTIFICATE)
                             };
                 this.session.FindObjectsInit(attrTemplate);
                 PKCS11Object[] foundObj = this.session.FindObjects(BRIVIVIAManagerLiteGUI.MAX_FIND_OBJECTS);
@@ -2010,26 +2010,26 @@ namespace AdministradorDeBRIVIVIA
                     }
                     catch (TokenException exLogout) 
                     {
-                        if (exLogout.ErrorCode != CKR.USER_NOT_LOGGED_IN)
+                        if (exLogout.ErrorCode != CKR.CKR_USER_NOT_LOGGED_IN)
                         {
                             throw new TokenException(exLogout.ErrorCode);
                         }
                     }
                     try
                     {
-                        session.Login(UserType.User, "".ToCharArray());
+                        session.Login(UserType.CKU_USER, "".ToCharArray());
                         loggedInAsUser = true;
                     }
                     catch (TokenException ex)
                     {
                         // Si ya estaba logueado, puede seguir con la ejecución.
-                        if (ex.ErrorCode != CKR.USER_ALREADY_LOGGED_IN) 
+                        if (ex.ErrorCode != CKR.CKR_USER_ALREADY_LOGGED_IN) 
                         {
-                            if (ex.ErrorCode == CKR.FUNCTION_CANCELED) 
+                            if (ex.ErrorCode == CKR.CKR_FUNCTION_CANCELED) 
                             {
                                 throw new Exception(BRIVIVIAManagerLiteGUI.MSG_HUELLA_CANCELADO);
                             }
-                            else if (ex.ErrorCode == CKR.PIN_INCORRECT)
+                            else if (ex.ErrorCode == CKR.CKR_PIN_INCORRECT)
                             {
                                 throw new Exception(BRIVIVIAManagerLiteGUI.MSG_HUELLA_INVALIDA);
                             }
@@ -2055,14 +2055,14 @@ namespace AdministradorDeBRIVIVIA
                             }
                             catch (TokenException exLogout) 
                             {
-                                if (exLogout.ErrorCode != CKR.USER_NOT_LOGGED_IN)
+                                if (exLogout.ErrorCode != CKR.CKR_USER_NOT_LOGGED_IN)
                                 {
                                     throw new TokenException(exLogout.ErrorCode);
                                 }
                             }
                             //Activacion de la nueva.
-                            session.Login(UserType.User, PinActual.ToCharArray());
-                            if (session.SessionInfo.State == CKS.RW_USER_FUNCTIONS)
+                            session.Login(UserType.CKU_USER, PinActual.ToCharArray());
+                            if (session.SessionInfo.State == CKS.CKS_RW_USER_FUNCTIONS)
                             {
                                 this.loggedInAsUser = true;
                                 this.numberOfUserPINRetries = BRIVIVIAManagerLiteGUI.MAX_USER_RETRIES;
@@ -2098,9 +2098,9 @@ namespace AdministradorDeBRIVIVIA
                         }
                         catch (TokenException exL)
                         {
-                            if (exL.ErrorCode != CKR.USER_ALREADY_LOGGED_IN)
+                            if (exL.ErrorCode != CKR.CKR_USER_ALREADY_LOGGED_IN)
                             {
-                                if (exL.ErrorCode == CKR.PIN_INCORRECT)
+                                if (exL.ErrorCode == CKR.CKR_PIN_INCORRECT)
                                 {
                                     this.numberOfUserPINRetries -= 1;
                                     throw new Exception("El PIN resguardado no coincide con el actual.\nNo pudo recuperarse el PIN actual.\nCantidad de reintentos: "+this.numberOfUserPINRetries);
@@ -2126,7 +2126,7 @@ namespace AdministradorDeBRIVIVIA
                     }
                     catch (TokenException exLogout) 
                     {
-                        if (exLogout.ErrorCode != CKR.USER_NOT_LOGGED_IN)
+                        if (exLogout.ErrorCode != CKR.CKR_USER_NOT_LOGGED_IN)
                         {
                             throw new TokenException (exLogout.ErrorCode);
                         }
@@ -2202,7 +2202,7 @@ namespace AdministradorDeBRIVIVIA
             Data user_pin = null;
             
             PKCS11Attribute [] attrTemplate = new PKCS11Attribute [] {
-                new ObjectClassAttribute (CKO.DATA)
+                new ObjectClassAttribute (CKO.CKO_DATA)
                 };
             this.session.FindObjectsInit (attrTemplate);
             PKCS11Object [] foundObjs = this.session.FindObjects (BRIVIVIAManagerLiteGUI.MAX_FIND_OBJECTS);
@@ -2251,32 +2251,39 @@ namespace AdministradorDeBRIVIVIA
         {
             X509Certificate2 dotNetCertificate = new X509Certificate2(cer.Value.Value);
 
-            if (cer.Label != null)
+            try
             {
-                if (cer.Label.ToString() != UTF8Encoding.UTF8.GetString(cer.Id.Value))
+                if (cer.Label != null)
                 {
-                    dotNetCertificate.FriendlyName = cer.Label.ToString();
-                }
-                else
-                {
-                    String friendlyName = this.getNameFromX509Certificate2Subject(dotNetCertificate.Subject);
-                    if (friendlyName.Contains("(AUTENTICACION)"))
+                    if (cer.Label.ToString() != UTF8Encoding.UTF8.GetString(cer.Id.Value))
                     {
-                        dotNetCertificate.FriendlyName = "AUTENTICACION";
+                        dotNetCertificate.FriendlyName = cer.Label.ToString();
                     }
                     else
                     {
-                        if (friendlyName.Contains("(FIRMA)"))
+                        String friendlyName = this.getNameFromX509Certificate2Subject(dotNetCertificate.Subject);
+                        if (friendlyName.Contains("(AUTENTICACION)"))
                         {
-                            dotNetCertificate.FriendlyName = "FIRMA";
+                            dotNetCertificate.FriendlyName = "AUTENTICACION";
                         }
                         else
                         {
-                            dotNetCertificate.FriendlyName = friendlyName;
+                            if (friendlyName.Contains("(FIRMA)"))
+                            {
+                                dotNetCertificate.FriendlyName = "FIRMA";
+                            }
+                            else
+                            {
+                                dotNetCertificate.FriendlyName = friendlyName;
+                            }
                         }
                     }
                 }
-           }
+            }
+            catch (PlatformNotSupportedException)
+            {
+                // Mono cannot set a certificate's FriendlyName on Unix; it keeps its subject.
+            }
 
             try
             {
@@ -2387,7 +2394,7 @@ namespace AdministradorDeBRIVIVIA
             {
                 if (!this.loggedInAsUser)
                 {
-                    this.loginPINDialog = new LoginPINDialog(this.session, UserType.User, this.numberOfUserPINRetries);
+                    this.loginPINDialog = new LoginPINDialog(this.session, UserType.CKU_USER, this.numberOfUserPINRetries);
                     if (this.loginPINDialog.ShowDialog() == DialogResult.OK)
                         this.loggedInAsUser = true;
                     else

@@ -115,14 +115,9 @@ namespace AdministradorDeBRIVIVIA
             textBoxModulus.Text = BitConverter.ToString(rsaPrivateKey.Modulus.Value);
 
             //El valor viene almacenado en big-endian
-            byte[] tmp = rsaPrivateKey.PublicExponent.Value;
-            tmp[0] = 3;
-
-            // Resize pads with zero bytes up to four, or drops bytes beyond the fourth. ToUInt32
-            // then reads in machine byte order, so on a little-endian machine {0x10,0x00,0x01}
-            // becomes {0x10,0x00,0x01,0x00} and reads as 16 + 0*256 + 1*65536 = 65552.
-            System.Array.Resize(ref tmp, 4);
-            uint number = BitConverter.ToUInt32(tmp, 0);
+            uint number = 0;
+            foreach (byte b in rsaPrivateKey.PublicExponent.Value)
+                number = (number << 8) | b;
 
             textBoxPublicExponent.Text = number.ToString();
 

@@ -12,7 +12,6 @@ using pkcsharp11;
 using System.IO;
 using AdministradorDeBRIVIVIA.Properties;
 using System.Configuration.Install;
-using System.Reflection;
 
 namespace AdministradorDeBRIVIVIA
 {

@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using pkcsharp11;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AdministradorDeBRIVIVIA.Tests
+{
+    /// <summary>Reaches the forms' private handlers and fields, as their events would.</summary>
+    static class Priv
+    {
+        const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+        public static object Call(object target, string method, params object[] args)
+        {
+            Type type = target as Type ?? target.GetType();
+            return type.GetMethod(method, All).Invoke(target is Type ? null : target, args);
+        }
+
+        public static void Click(object form, string handler)
+        {
+            Call(form, handler, null, EventArgs.Empty);
+        }
+
+        public static T Get<T>(object target, string field)
+        {
+            return (T)target.GetType().GetField(field, All).GetValue(target);
+        }
+
+        public static void Set(object target, string field, object value)
+        {
+            target.GetType().GetField(field, All).SetValue(target, value);
+        }
+    }
+
+    /// <summary>
+    /// Answers every message box the code shows by pressing its first button (OK, Yes, Retry) and
+    /// keeps its text.
+    /// </summary>
+    public static class MessageBoxes
+    {
+        public static readonly ConcurrentQueue<string> Shown = new ConcurrentQueue<string>();
+        static Thread watcher;
+
+        public static void Watch()
+        {
+            if (watcher != null)
+                return;
+            watcher = new Thread(() =>
+            {
+                while (true)
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().ToList().Where(f => f.GetType().Name == "MessageBoxForm"))
+                    {
+                        if (box.Tag != null || !box.Visible)
+                            continue;
+                        box.Tag = "answered";
+                        Shown.Enqueue(Priv.Get<string>(box, "msgbox_text"));
+                        box.BeginInvoke((Action)(() => Priv.Get<Button[]>(box, "buttons")[0].PerformClick()));
+                    }
+                    Thread.Sleep(100);
+                }
+            }) { IsBackground = true };
+            watcher.Start();
+        }
+
+        public static string[] Take()
+        {
+            string[] all = Shown.ToArray();
+            string ignored;
+            while (Shown.TryDequeue(out ignored)) { }
+            return all;
+        }
+    }
+
+    /// <summary>
+    /// Starts the manager as Main does, with the token's reader already chosen, and keeps its module
+    /// for the other tests (the module is initialized once per process).
+    /// </summary>
+    public class ManagerFixture : IDisposable
+    {
+        public readonly BRIVIVIAManagerLiteGUI Gui;
+        public readonly pkcsharp11.Module Module;
+        public readonly Slot TokenSlot;
+        public static readonly string NameData = Application.LocalUserAppDataPath + "/name.data";
+
+        public ManagerFixture()
+        {
+            MessageBoxes.Watch();
+            Gui = new BRIVIVIAManagerLiteGUI();
+            IntPtr handle = Gui.Handle;
+            // The reader choice was put off before (SelectDisp's "Más tarde"), so no dialog opens.
+            File.WriteAllText(NameData, "XXXXX\n");
+            Priv.Call(Gui, "BRIVIVIAManagerLiteGUI_Load", null, EventArgs.Empty);
+            Module = Priv.Get<pkcsharp11.Module>(Gui, "cryptoki");
+            TokenSlot = Module.GetSlotList(true).First(s => s.Token.TokenInfo.Label == "BRIVIVIA");
+            Priv.Get<ReaderMonitor>(Gui, "readerMonitor").Stop();
+            Priv.Get<BRIVIVIAMonitor>(Gui, "briviviaMonitor").Stop();
+        }
+
+        public void Dispose()
+        {
+            Module.Finalize_();
+        }
+    }
+
+    [CollectionDefinition("manager")]
+    public class ManagerCollection : ICollectionFixture<ManagerFixture> { }
+}

@@ -1,0 +1,297 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using pkcsharp11;
+using pkcsharp11.Objects;
+using pkcsharp11.Wrapper;
+using Xunit;
+
+namespace AdministradorDeBRIVIVIA.Tests
+{
+    [Collection("manager")]
+    public class ManagerTests
+    {
+        readonly ManagerFixture fx;
+
+        public ManagerTests(ManagerFixture fx)
+        {
+            this.fx = fx;
+            MessageBoxes.Take();
+        }
+
+        string TokenReader
+        {
+            get { return fx.TokenSlot.SlotInfo.SlotDescription; }
+        }
+
+        Session LoggedIn()
+        {
+            Session session = fx.TokenSlot.Token.OpenSession(false);
+            session.Login(UserType.CKU_USER, "1234".ToCharArray());
+            return session;
+        }
+
+        static T[] Find<T>(Session session, params PKCS11Attribute[] template) where T : PKCS11Object
+        {
+            session.FindObjectsInit(template);
+            PKCS11Object[] found = session.FindObjects(20);
+            session.FindObjectsFinal();
+            return found.OfType<T>().ToArray();
+        }
+
+        static Data PinBackup(Session session)
+        {
+            return Find<Data>(session, new ObjectClassAttribute(CKO.CKO_DATA)).SingleOrDefault(d => d.Label.ToString() == "PIN habitante");
+        }
+
+        [Fact]
+        public void StartLoadsModuleAndStartsBothMonitors()
+        {
+            Assert.True(Priv.Get<bool>(fx.Gui, "cryptokiInitialized"));
+            Assert.Equal("XXXXX", Priv.Get<ReaderMonitor>(fx.Gui, "readerMonitor").ReaderName);
+            Assert.NotNull(Priv.Get<BRIVIVIAMonitor>(fx.Gui, "briviviaMonitor"));
+            Assert.Empty(MessageBoxes.Take());
+        }
+
+        [Fact]
+        public void SelectDispListsSlotsAndSavesTheChoice()
+        {
+            File.Delete(ManagerFixture.NameData);
+            using (SelectDisp dialog = new SelectDisp(fx.Module))
+            {
+                Priv.Click(dialog, "SelectDisp_Load");
+                ListView list = Priv.Get<ListView>(dialog, "listaReaders");
+                IntPtr handle = list.Handle;
+                Assert.Contains(TokenReader, list.Items.Cast<ListViewItem>().Select(i => i.Text));
+
+                // Más tarde with no earlier choice puts it off.
+                Priv.Click(dialog, "BtnCancelar_Click");
+                Assert.Equal("XXXXX", File.ReadAllText(ManagerFixture.NameData).Trim());
+
+                list.Items.Cast<ListViewItem>().First(i => i.Text == TokenReader).Selected = true;
+                Priv.Click(dialog, "aceptar_Click");
+                Assert.Equal(TokenReader, File.ReadAllText(ManagerFixture.NameData).Trim());
+
+                // Más tarde keeps an earlier choice.
+                Priv.Click(dialog, "BtnCancelar_Click");
+                Assert.Equal(TokenReader, File.ReadAllText(ManagerFixture.NameData).Trim());
+            }
+        }
+
+        [Fact]
+        public void ReaderMonitorFindsTheChosenReader()
+        {
+            File.WriteAllText(ManagerFixture.NameData, TokenReader + "\n");
+            ReaderMonitor monitor = new ReaderMonitor(fx.Module);
+            ReaderStatusEventArgs inserted = null;
+            using (ManualResetEvent seen = new ManualResetEvent(false))
+            {
+                monitor.ReaderInserted += (s, e) => { inserted = e; seen.Set(); };
+                monitor.ReaderRemoved += (s, e) => { };
+                monitor.Start();
+                Assert.True(seen.WaitOne(5000));
+                monitor.Stop();
+            }
+            Assert.True(monitor.readerConnected);
+            Assert.Equal(TokenReader, inserted.CheckedList.Single().SlotInfo.SlotDescription);
+
+            File.WriteAllText(ManagerFixture.NameData, "XXXXX\n");
+            ReaderMonitor putOff = new ReaderMonitor(fx.Module);
+            putOff.ReaderInserted += (s, e) => Assert.Fail("no reader was chosen");
+            putOff.Start();
+            Thread.Sleep(1500);
+            putOff.Stop();
+            Assert.False(putOff.readerConnected);
+        }
+
+        [Fact]
+        public void CardMonitorFollowsTheSlotList()
+        {
+            BRIVIVIAMonitor monitor = new BRIVIVIAMonitor(fx.Module);
+            var slots = new System.Collections.Generic.List<Slot> { fx.TokenSlot };
+            CardStatusEventArgs inserted = null, removed = null;
+            // A list given before the start is reported at once and again on the first pass, which
+            // is the one that remembers the slot.
+            using (CountdownEvent inEvent = new CountdownEvent(2))
+            using (ManualResetEvent outEvent = new ManualResetEvent(false))
+            {
+                monitor.CardInserted += (s, e) => { inserted = e; inEvent.Signal(); };
+                monitor.CardRemoved += (s, e) => { removed = e; outEvent.Set(); };
+                monitor.UpdateBRIVIVIAMonitor(slots);
+                monitor.Start();
+                Assert.True(inEvent.Wait(5000));
+                Assert.Same(fx.TokenSlot, inserted.slot);
+                Assert.Equal(1, monitor.GetBRIVIVIAListSize());
+
+                monitor.RemoveBRIVIVIAMonitor(fx.TokenSlot);
+                Assert.True(outEvent.WaitOne(5000));
+                monitor.Stop();
+            }
+            Assert.Equal("BRIVIVIA", removed.token.TokenInfo.Label);
+        }
+
+        [Fact]
+        public void CardInsertedFillsTheWindowAndTheStoreAndRemovalClearsThem()
+        {
+            using (BRIVIVIAManagerLiteGUI gui = new BRIVIVIAManagerLiteGUI())
+            {
+                Priv.Set(gui, "briviviaMonitor", new BRIVIVIAMonitor(fx.Module));
+                Priv.Get<BRIVIVIAMonitor>(gui, "briviviaMonitor").UpdateBRIVIVIAMonitor(new System.Collections.Generic.List<Slot>());
+                Priv.Call(gui, "updateGUIOnCardInserted", fx.TokenSlot);
+
+                Assert.Equal("BRIVIVIA", Priv.Get<Label>(gui, "labelLabelRead").Text);
+                Assert.Equal("SoftHSM v2", Priv.Get<Label>(gui, "labelModelRead").Text);
+                Assert.True(Priv.Get<CheckBox>(gui, "checkBoxTokenInitialized").Checked);
+                ListView list = Priv.Get<ListView>(gui, "listViewCertificados");
+                Assert.Equal(new[] { "Juan Perez (AUTENTICACION)", "Juan Perez (FIRMA)" }, list.Items.Cast<ListViewItem>().Select(i => i.Text).OrderBy(t => t));
+                // Under Mono the Windows CSP link of each certificate fails with the code's own box.
+                Assert.All(MessageBoxes.Take(), m => Assert.StartsWith("Error al intentar hacer uso del Proveedor", m));
+                Assert.Equal(2, StoreCount());
+
+                Priv.Call(gui, "updateGUIOnCardRemoved", (Token)null);
+                Assert.Empty(list.Items);
+                Assert.Equal("", Priv.Get<Label>(gui, "labelLabelRead").Text);
+                Assert.Equal(0, StoreCount());
+            }
+        }
+
+        static int StoreCount()
+        {
+            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadOnly);
+            int n = store.Certificates.Cast<X509Certificate2>().Count(c => c.Subject.Contains("Juan Perez"));
+            store.Close();
+            return n;
+        }
+
+        [Fact]
+        public void LoginKeepsThePinInItsBackupObject()
+        {
+            Session session = fx.TokenSlot.Token.OpenSession(false);
+            using (LoginPINDialog dialog = new LoginPINDialog(session, UserType.CKU_USER, 10))
+            {
+                TextBox pin = Priv.Get<TextBox>(dialog, "textBoxPIN");
+
+                pin.Text = "123";
+                Priv.Click(dialog, "buttonLogin_Click");
+                Assert.StartsWith("Asegúrese de que el PIN contenga", MessageBoxes.Take().Single());
+
+                pin.Text = "9999";
+                Priv.Click(dialog, "buttonLogin_Click");
+                Assert.Equal("El PIN ingresado no es el correcto.", MessageBoxes.Take().Single());
+                Assert.Equal(9, dialog.NumberOfRetries);
+
+                pin.Text = "1234";
+                Priv.Click(dialog, "buttonLogin_Click");
+                Assert.Equal(DialogResult.OK, dialog.DialogResult);
+                Assert.Equal(10, dialog.NumberOfRetries);
+            }
+            Assert.Equal("1234", Encoding.UTF8.GetString(PinBackup(session).Value.Value));
+            session.Logout();
+        }
+
+        [Fact]
+        public void ChangeUserPinSetsTheNewPinAndUpdatesTheBackup()
+        {
+            Session session = LoggedIn();
+            if (PinBackup(session) == null)
+                session.CreateObject(new PKCS11Attribute[] {
+                    new ObjectClassAttribute(CKO.CKO_DATA), new BooleanAttribute(CKA.CKA_TOKEN, true),
+                    new BooleanAttribute(CKA.CKA_PRIVATE, true), new CharArrayAttribute(CKA.CKA_LABEL, "PIN habitante".ToCharArray()),
+                    new ByteArrayAttribute(CKA.CKA_VALUE, Encoding.UTF8.GetBytes("1234")) });
+            session.Logout();
+
+            ChangePin(session, "1234", "Brv7kq2Ma");
+            Assert.Equal("El PIN se ha cambiado satisfactoriamente", MessageBoxes.Take().Single());
+            session.Login(UserType.CKU_USER, "Brv7kq2Ma".ToCharArray());
+            Assert.Equal("Brv7kq2Ma", Encoding.UTF8.GetString(PinBackup(session).Value.Value));
+            Assert.Single(Find<Data>(session, new ObjectClassAttribute(CKO.CKO_DATA)), d => d.Label.ToString() == "PIN habitante");
+            session.Logout();
+
+            // A wrong old PIN changes nothing.
+            ChangePin(session, "0000", "Otr4xPin9");
+            Assert.Contains("CKR_PIN_INCORRECT", MessageBoxes.Take().First());
+
+            // Back to the token's PIN for the other tests (the rules allow this PIN only as the old one).
+            session.SetPIN("Brv7kq2Ma".ToCharArray(), "1234".ToCharArray());
+        }
+
+        static void ChangePin(Session session, string oldPin, string newPin)
+        {
+            using (ChangeUserPin dialog = new ChangeUserPin(session))
+            {
+                Priv.Get<TextBox>(dialog, "textBoxOldPIN").Text = oldPin;
+                Priv.Get<TextBox>(dialog, "textBoxNewPIN").Text = newPin;
+                Priv.Get<TextBox>(dialog, "textBoxConfirmNewPIN").Text = newPin;
+                Priv.Click(dialog, "buttonSetPIN_Click");
+            }
+        }
+
+        [Theory]
+        [InlineData("Brv7kq2Ma", 0)]
+        [InlineData("ab1", 1 | 4)]
+        [InlineData("Brv7kq2Ma12345", 2 | 8)]
+        [InlineData("12x45y78", 4)]
+        [InlineData("abcde7x9", 8)]
+        [InlineData("aXa7aPq2", 16)]
+        public void PinComplexityRules(string pin, int expected)
+        {
+            using (ChangeUserPin dialog = new ChangeUserPin(null))
+                Assert.Equal(expected, Convert.ToInt32(Priv.Call(dialog, "validatePINComplexityRules", pin)));
+        }
+
+        [Fact]
+        public void PinCharacterFilter()
+        {
+            Assert.True("aZ09 !@~".All(ChangeUserPin.checkIfCharValid));
+            Assert.False("ñá€\t".Any(ChangeUserPin.checkIfCharValid));
+            Assert.True(ChangeUserPin.isPasteCaracter((char)22));
+        }
+
+        [Fact]
+        public void PrivateKeyWindowShowsTheRealExponent()
+        {
+            Session session = LoggedIn();
+            RSAPrivateKey key = Find<RSAPrivateKey>(session, new ObjectClassAttribute(CKO.CKO_PRIVATE_KEY)).First();
+            using (RSAPrivateKeyInfoGUI window = new RSAPrivateKeyInfoGUI(key))
+            {
+                Priv.Click(window, "MechanismInfoGUI_Load");
+                Assert.Equal("65537", Priv.Get<TextBox>(window, "textBoxPublicExponent").Text);
+                Assert.Equal(BitConverter.ToString(key.Modulus.Value), Priv.Get<TextBox>(window, "textBoxModulus").Text);
+                Assert.True(Priv.Get<CheckBox>(window, "checkBoxSign").Checked);
+            }
+            session.Logout();
+        }
+
+        [Fact]
+        public void CleanupDestroysOnlyUnpairedObjects()
+        {
+            Session session = LoggedIn();
+            byte[] orphanId = Encoding.UTF8.GetBytes("HUERFANO");
+            // A certificate object whose key is gone: a copy of a token certificate under another id.
+            X509PublicKeyCertificate cert = Find<X509PublicKeyCertificate>(session, new ObjectClassAttribute(CKO.CKO_CERTIFICATE)).First();
+            session.CreateObject(new PKCS11Attribute[] {
+                new ObjectClassAttribute(CKO.CKO_CERTIFICATE), new BooleanAttribute(CKA.CKA_TOKEN, true),
+                new ByteArrayAttribute((CKA)0x102, orphanId), new ByteArrayAttribute(CKA.CKA_VALUE, cert.Value.Value),
+                new ByteArrayAttribute((CKA)0x101, new byte[] { 0x30, 0x00 }), new ByteArrayAttribute((CKA)0x80, new byte[8]) });
+
+            using (BRIVIVIAManagerLiteGUI gui = new BRIVIVIAManagerLiteGUI())
+            {
+                Priv.Set(gui, "session", session);
+                Priv.Set(gui, "token", fx.TokenSlot.Token);
+                Priv.Set(gui, "loggedInAsUser", true);
+                Priv.Click(gui, "Limpiar_Click");
+            }
+            Assert.Equal("La limpieza de memoria se realizó satisfactoriamente.", MessageBoxes.Take().Last());
+            var certs = Find<X509PublicKeyCertificate>(session, new ObjectClassAttribute(CKO.CKO_CERTIFICATE));
+            Assert.Equal(2, certs.Length);
+            Assert.DoesNotContain(certs, c => c.Id.Value.SequenceEqual(orphanId));
+            Assert.Equal(2, Find<RSAPrivateKey>(session, new ObjectClassAttribute(CKO.CKO_PRIVATE_KEY)).Length);
+            session.Logout();
+        }
+    }
+}
