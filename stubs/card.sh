@@ -21,7 +21,7 @@ eject() {
 case "${1:-}" in
   start)
     [ -d "${2:-}" ] || { echo "uso: $0 start CARPETA_DE_DATOS" >&2; exit 2; }
-    if [ ! -S /run/pcscd/pcscd.comm ] || ! pgrep -x pcscd >/dev/null; then
+    if [ ! -S /run/pcscd/pcscd.comm ] || ! pgrep -x -r R,S,D pcscd >/dev/null; then
       rm -f /run/pcscd/pcscd.comm
       pcscd --foreground > "$run/pcscd.log" 2>&1 &
       echo $! > "$run/pcscd.pid"

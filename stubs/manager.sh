@@ -1,14 +1,10 @@
 #!/usr/bin/env bash
-# Starts the manager (002_AdministradorDeBRIVIVIA, built) with its stand-ins: pcscd and the virtual card
-# on run/card, the SoftHSM2 token standing in for the card's PKCS#11 module (made if missing) and the
-# asepkcs.dll link on LD_LIBRARY_PATH. Runs on $DISPLAY, or under xvfb-run when there is none.
+# Starts the manager (002_AdministradorDeBRIVIVIA, built) with its stand-ins (stubs/env.sh) and pcscd with
+# the virtual card on run/card. Runs on $DISPLAY, or under xvfb-run when there is none.
 set -eu
-root=$(cd "$(dirname "$0")/.." && pwd)
-bash "$root/stubs/setup.sh"
-bash "$root/stubs/card.sh" start "$root/run/card"
-export SOFTHSM2_CONF="$root/run/softhsm/softhsm2.conf"
-export LD_LIBRARY_PATH="$root/run/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
-export MONO_IOMAP=all
+source "$(dirname "$0")/env.sh"
+trap stop_stand_ins EXIT
+bash "$root/stubs/card.sh" start "$run/card"
 exe=$(ls -t "$root"/002_AdministradorDeBRIVIVIA/bin/*/net48/AdministradorDeBRIVIVIA.exe | head -1)
 if [ -n "${DISPLAY:-}" ]; then
   mono "$exe"

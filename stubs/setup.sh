@@ -7,6 +7,9 @@
 #             key pairs and certificates imported by pkcs11-tool, each pair under its own CKA_ID; it stands
 #             in for the card's PKCS#11 module
 #   run/lib/asepkcs.dll  a link to SoftHSM2's library under the module's name (for LD_LIBRARY_PATH)
+#   run/lib/libkernel32.so  the kernel32 stand-in (stubs/kernel32), built with gcc, for LD_PRELOAD
+#   run/www   what the web server stand-in serves: stubs/www and the CA's CRL (brivivia.crl), which
+#             revokes "Juan Perez (AUTENTICACION)"; both certificates name it as their CRL distribution point
 # Use it with: export SOFTHSM2_CONF=run/softhsm/softhsm2.conf LD_LIBRARY_PATH=run/lib
 set -eu
 root=$(cd "$(dirname "$0")/.." && pwd)
@@ -22,12 +25,24 @@ if [ ! -f "$pki/autenticacion.crt" ]; then
   for who in firma autenticacion; do
     subject="Juan Perez ($(echo "$who" | tr a-z A-Z))"
     openssl req -newkey rsa:2048 -nodes -keyout "$who.key" -out "$who.csr" -subj "/O=BRIVIVIA/CN=$subject" 2>/dev/null
-    printf 'keyUsage=critical,digitalSignature,nonRepudiation,keyEncipherment\n' > "$who.ext"
+    printf 'keyUsage=critical,digitalSignature,nonRepudiation,keyEncipherment\ncrlDistributionPoints=URI:http://crl.brivivia.example/brivivia.crl\n' > "$who.ext"
     openssl x509 -req -in "$who.csr" -CA ca.crt -CAkey ca.key -set_serial "$n" -days 3650 -extfile "$who.ext" -out "$who.crt" 2>/dev/null
     openssl x509 -in "$who.crt" -outform DER -out "$who.der"
     n=$((n + 1))
   done
+  printf '[ca]\ndefault_ca=CA_default\n[CA_default]\ndatabase=index.txt\ncrlnumber=crlnumber\ndefault_md=sha256\ndefault_crl_days=3650\ncertificate=ca.crt\nprivate_key=ca.key\n' > ca.cnf
+  : > index.txt
+  echo 01 > crlnumber
+  openssl ca -config ca.cnf -revoke autenticacion.crt 2>/dev/null
+  openssl ca -config ca.cnf -gencrl -out crl.pem 2>/dev/null
+  cd "$root"
 fi
+
+mkdir -p "$run/www"
+cp -r "$root"/stubs/www/* "$run/www/"
+openssl crl -in "$pki/crl.pem" -outform DER -out "$run/www/brivivia.crl"
+mkdir -p "$run/lib"
+gcc -shared -fPIC -O2 -o "$run/lib/libkernel32.so" "$root/stubs/kernel32/kernel32.c"
 
 if [ ! -f "$card/datos.txt" ]; then
   mkdir -p "$card"
@@ -38,7 +53,6 @@ fi
 
 hsm="$run/softhsm"
 lib=/usr/lib/softhsm/libsofthsm2.so
-mkdir -p "$run/lib"
 ln -sf "$lib" "$run/lib/asepkcs.dll"
 if [ ! -f "$hsm/softhsm2.conf" ]; then
   mkdir -p "$hsm/tokens"

@@ -40,12 +40,13 @@ namespace AdministradorDeBRIVIVIA.Tests
     }
 
     /// <summary>
-    /// Answers every message box the code shows by pressing its first button (OK, Yes, Retry) and
-    /// keeps its text.
+    /// Answers every message box the code shows by pressing its first button (OK, Yes, Retry), or the
+    /// one Answer names, and keeps its text.
     /// </summary>
     public static class MessageBoxes
     {
         public static readonly ConcurrentQueue<string> Shown = new ConcurrentQueue<string>();
+        public static int Answer;
         static Thread watcher;
 
         public static void Watch()
@@ -62,7 +63,8 @@ namespace AdministradorDeBRIVIVIA.Tests
                             continue;
                         box.Tag = "answered";
                         Shown.Enqueue(Priv.Get<string>(box, "msgbox_text"));
-                        box.BeginInvoke((Action)(() => Priv.Get<Button[]>(box, "buttons")[0].PerformClick()));
+                        Button[] buttons = Priv.Get<Button[]>(box, "buttons");
+                        box.BeginInvoke((Action)(() => (buttons[Answer] ?? buttons[0]).PerformClick()));
                     }
                     Thread.Sleep(100);
                 }

@@ -127,6 +127,8 @@ namespace AdministradorDeBRIVIVIA.Tests
                 Assert.Same(fx.TokenSlot, inserted.slot);
                 Assert.Equal(1, monitor.GetBRIVIVIAListSize());
 
+                // The pass records the list size right after raising the event.
+                Thread.Sleep(300);
                 monitor.RemoveBRIVIVIAMonitor(fx.TokenSlot);
                 Assert.True(outEvent.WaitOne(5000));
                 monitor.Stop();
