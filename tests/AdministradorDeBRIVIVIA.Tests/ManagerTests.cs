@@ -161,6 +161,31 @@ namespace AdministradorDeBRIVIVIA.Tests
             }
         }
 
+        [Fact]
+        public void ClosingHidesTheWindowAndExitCleansUp()
+        {
+            using (BRIVIVIAManagerLiteGUI gui = new BRIVIVIAManagerLiteGUI())
+            {
+                FormClosingEventArgs byUser = new FormClosingEventArgs(CloseReason.UserClosing, false);
+                Priv.Call(gui, "BRIVIVIAManagerLiteGUI_FormClosing", gui, byUser);
+                Assert.True(byUser.Cancel);
+                Assert.False(gui.Visible);
+
+                Priv.Call(gui, "updateGUIOnCardInserted", fx.TokenSlot);
+                Assert.Equal(2, StoreCount());
+                BRIVIVIAMonitor cards = new BRIVIVIAMonitor(fx.Module);
+                ReaderMonitor readers = new ReaderMonitor(fx.Module);
+                cards.monitoring = readers.monitoring = true;
+                Priv.Set(gui, "briviviaMonitor", cards);
+                Priv.Set(gui, "readerMonitor", readers);
+
+                Priv.Call(gui, "BRIVIVIAManagerLiteGUI_FormClosing", gui, new FormClosingEventArgs(CloseReason.ApplicationExitCall, false));
+                Assert.Equal(0, StoreCount());
+                Assert.False(cards.monitoring);
+                Assert.False(readers.monitoring);
+            }
+        }
+
         static int StoreCount()
         {
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
