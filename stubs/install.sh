@@ -6,7 +6,10 @@ set -eu
 source "$(dirname "$0")/env.sh"
 trap stop_stand_ins EXIT
 bash "$root/stubs/card.sh" start "$run/card"
+# Programs started by a Windows path ("...\bin\certutil.exe", "...\AdministradorDeBRIVIVIA.exe") get from Mono the
+# wrong application folder; MONO_PATH lets them find the manager's assemblies all the same.
 cd "$(dirname "$(ls -t "$root"/002_AdministradorDeBRIVIVIA/bin/*/net48/AdministradorDeBRIVIVIA.exe | head -1)")"
+export MONO_PATH="$PWD"
 [ -n "${DISPLAY:-}" ] || { echo "hace falta un DISPLAY (por ejemplo: xvfb-run -a bash $0)" >&2; exit 2; }
 mono /usr/lib/mono/4.5/installutil.exe AdministradorDeBRIVIVIA.exe
 echo "Instalado. Cierre el Administrador de BRIVIVIA (Cerrar) y pulse Intro para desinstalar." >&2

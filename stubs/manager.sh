@@ -5,7 +5,10 @@ set -eu
 source "$(dirname "$0")/env.sh"
 trap stop_stand_ins EXIT
 bash "$root/stubs/card.sh" start "$run/card"
+# Programs started by a Windows path ("...\bin\certutil.exe", "...\AdministradorDeBRIVIVIA.exe") get from Mono the
+# wrong application folder; MONO_PATH lets them find the manager's assemblies all the same.
 exe=$(ls -t "$root"/002_AdministradorDeBRIVIVIA/bin/*/net48/AdministradorDeBRIVIVIA.exe | head -1)
+export MONO_PATH="$(dirname "$exe")"
 if [ -n "${DISPLAY:-}" ]; then
   mono "$exe"
 else
