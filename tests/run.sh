@@ -9,4 +9,5 @@ BRIVIVIA_RUN=$(mktemp -d)
 source "$root/stubs/env.sh"
 trap 'stop_stand_ins; rm -rf "$BRIVIVIA_RUN"' EXIT
 export XDG_DATA_HOME="$BRIVIVIA_RUN/data" XDG_CONFIG_HOME="$BRIVIVIA_RUN/config"
-timeout 1200 xvfb-run -a dotnet test --no-build "$root/Security.slnx"
+# One test project at a time: both talk to the same reader stack.
+timeout 1200 xvfb-run -a dotnet test --no-build -m:1 "$root/Security.slnx"

@@ -66,6 +66,7 @@ namespace AdministradorDeBRIVIVIA.Tests
             string log = Path.Combine(Run, "regsvr32.log");
             File.Delete(log);
             Priv.Call(new InstallerClass(), "MyInstaller_BeforeUninstall", null, null);
+            Assert.Empty(MessageBoxes.Take());
             Assert.Equal("regsvr32 /s /u aseCardCryptoCSP.dll", File.ReadAllText(log).Trim());
         }
     }

@@ -55,7 +55,7 @@ namespace DorvoVel.Tests
         {
             stack.Insert();
             BRIVIVIA card = new BRIVIVIA();
-            Assert.Equal(new[] { "CN=Juan Perez (FIRMA)", "CN=Juan Perez (AUTENTICACION)" }, card.getNombresCertificados());
+            Assert.Equal(new[] { "CN=Juan Perez (FIRMA), O=BRIVIVIA", "CN=Juan Perez (AUTENTICACION), O=BRIVIVIA" }, card.getNombresCertificados());
             Assert.Equal(Convert.ToBase64String(stack.Certs[0].GetEncoded()), card.getSignCertificate());
         }
 
@@ -102,7 +102,7 @@ namespace DorvoVel.Tests
             Assert.False(card.verify(signed, Cert(0)));
 
             CmsSignedDataGenerator gen = new CmsSignedDataGenerator();
-            gen.AddSigner(stack.Keys[0], stack.Certs[0], CmsSignedGenerator.DigestSha256);
+            gen.AddSigner(stack.SignKey, stack.Certs[0], CmsSignedGenerator.DigestSha256);
             string withSigner = Convert.ToBase64String(gen.Generate(new CmsProcessableByteArray(Encoding.UTF8.GetBytes("hola")), true).GetEncoded());
             Assert.True(card.verify(withSigner, Cert(0)));
             Assert.False(card.verify(withSigner, Cert(1)));

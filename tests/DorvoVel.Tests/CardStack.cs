@@ -3,12 +3,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Security;
+using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.X509;
 using Xunit;
 
@@ -17,7 +13,7 @@ using Xunit;
 namespace DorvoVel.Tests
 {
     /// <summary>
-    /// Makes the card's data folder (two certificates with their keys, a photo, the holder's fields)
+    /// Makes the card's data folder (the two test certificates, a photo, the holder's fields)
     /// and drives stubs/card.sh: pcscd and the virtual card.
     /// </summary>
     public class CardStack : IDisposable
@@ -25,7 +21,7 @@ namespace DorvoVel.Tests
         public static readonly string Root = FindRoot();
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "brivivia-card-" + Process.GetCurrentProcess().Id);
         public readonly X509Certificate[] Certs = new X509Certificate[2];
-        public readonly AsymmetricKeyParameter[] Keys = new AsymmetricKeyParameter[2];
+        public readonly AsymmetricKeyParameter SignKey;
         public byte[] Photo;
 
         public const string Datos = "nombre=Juan Pérez\ndni=12345678Z\npais=Brivivia\nprovincia=Norte\nlocalidad=Villa\n" +
@@ -35,23 +31,16 @@ namespace DorvoVel.Tests
         public CardStack()
         {
             Directory.CreateDirectory(Folder);
-            string[] subjects = { "CN=Juan Perez (FIRMA)", "CN=Juan Perez (AUTENTICACION)" };
-            RsaKeyPairGenerator gen = new RsaKeyPairGenerator();
-            gen.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
+            // The certificates and the signing key that stubs/setup.sh made with openssl.
+            string pki = Path.Combine(Environment.GetEnvironmentVariable("BRIVIVIA_RUN") ?? Path.Combine(Root, "run"), "pki");
+            string[] names = { "firma", "autenticacion" };
             for (int i = 0; i < 2; i++)
             {
-                AsymmetricCipherKeyPair pair = gen.GenerateKeyPair();
-                X509V3CertificateGenerator cg = new X509V3CertificateGenerator();
-                cg.SetSerialNumber(BigInteger.ValueOf(i + 1));
-                cg.SetIssuerDN(new X509Name(subjects[i]));
-                cg.SetSubjectDN(new X509Name(subjects[i]));
-                cg.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-                cg.SetNotAfter(DateTime.UtcNow.AddYears(1));
-                cg.SetPublicKey(pair.Public);
-                Certs[i] = cg.Generate(new Asn1SignatureFactory("SHA256WithRSA", pair.Private));
-                Keys[i] = pair.Private;
-                File.WriteAllBytes(Path.Combine(Folder, "cert" + i + ".der"), Certs[i].GetEncoded());
+                Certs[i] = new X509CertificateParser().ReadCertificate(File.ReadAllBytes(Path.Combine(pki, names[i] + ".der")));
+                File.Copy(Path.Combine(pki, names[i] + ".der"), Path.Combine(Folder, "cert" + i + ".der"), true);
             }
+            using (StreamReader pem = File.OpenText(Path.Combine(pki, "firma.key")))
+                SignKey = (AsymmetricKeyParameter)new PemReader(pem).ReadObject();
             using (Bitmap bmp = new Bitmap(40, 50))
             using (MemoryStream ms = new MemoryStream())
             {
