@@ -4,7 +4,6 @@
  * out as TokenException with the PKCS#11 return value.
  */
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Net.Pkcs11Interop.Common;
@@ -67,13 +66,9 @@ namespace pkcsharp11
         {
             try
             {
-                library = Factories.Pkcs11LibraryFactory.LoadPkcs11Library(Factories, path, AppType.MultiThreaded);
+                library = TokenException.Call(() => Factories.Pkcs11LibraryFactory.LoadPkcs11Library(Factories, path, AppType.MultiThreaded));
             }
-            catch (Pkcs11Exception ex)
-            {
-                throw new TokenException((CKR)(ulong)ex.RV);
-            }
-            catch (Exception)
+            catch (Exception ex) when (!(ex is TokenException))
             {
                 throw new TokenException(CKR.CKR_GENERAL_ERROR);
             }
