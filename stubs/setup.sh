@@ -42,7 +42,8 @@ mkdir -p "$run/www"
 cp -r "$root"/stubs/www/* "$run/www/"
 openssl crl -in "$pki/crl.pem" -outform DER -out "$run/www/brivivia.crl"
 mkdir -p "$run/lib"
-gcc -shared -fPIC -O2 -o "$run/lib/libkernel32.so" "$root/stubs/kernel32/kernel32.c"
+[ "$run/lib/libkernel32.so" -nt "$root/stubs/kernel32/kernel32.c" ] ||
+  gcc -shared -fPIC -O2 -o "$run/lib/libkernel32.so" "$root/stubs/kernel32/kernel32.c"
 
 if [ ! -f "$card/datos.txt" ]; then
   mkdir -p "$card"
