@@ -1,14 +1,18 @@
 #!/usr/bin/env bash
 # Starts and stops the stand-in for the card reader stack: Debian's pcscd (with the vsmartcard-vpcd
-# reader) and the virtual card (stubs/VirtualCard, standing in for the BRIVIVIA card).
+# reader) and the virtual card (stubs/VirtualCard, standing in for the BRIVIVIA card). The same card is
+# the token of the card module's stand-in (stubs/asepkcs), whose state files in run/softhsm follow it.
 #   stubs/card.sh start DATADIR   pcscd if it is not up, then the card on DATADIR (a running card is
-#                                 taken out first); waits until the reader has powered the card
-#   stubs/card.sh eject           takes the card out of the reader
+#                                 taken out first); waits until the reader has powered the card, then
+#                                 puts the card and its reader back for the module (removes fuera, desconectado)
+#   stubs/card.sh eject           takes the card out of the reader (and creates fuera)
+#   stubs/card.sh unplug          takes the card out and unplugs the reader (creates fuera and desconectado)
 #   stubs/card.sh stop            the card, and pcscd when this script started it
 set -u
 root=$(cd "$(dirname "$0")/.." && pwd)
 run="${BRIVIVIA_RUN:-$root/run}"
-mkdir -p "$run"
+hsm="$run/softhsm"
+mkdir -p "$hsm"
 
 eject() {
   if [ -f "$run/card.pid" ]; then
@@ -16,6 +20,7 @@ eject() {
     rm -f "$run/card.pid"
     sleep 0.5
   fi
+  touch "$hsm/fuera"
 }
 
 case "${1:-}" in
@@ -33,11 +38,15 @@ case "${1:-}" in
     : > "$run/card.log"
     mono "$exe" "$2" >> "$run/card.log" 2>&1 &
     echo $! > "$run/card.pid"
-    for _ in $(seq 100); do grep -q "control 1" "$run/card.log" && exit 0; sleep 0.1; done
+    for _ in $(seq 100); do grep -q "control 1" "$run/card.log" && rm -f "$hsm/fuera" "$hsm/desconectado" && exit 0; sleep 0.1; done
     echo "la tarjeta virtual no arrancó:" >&2; cat "$run/card.log" >&2; exit 1
     ;;
   eject)
     eject
+    ;;
+  unplug)
+    eject
+    touch "$hsm/desconectado"
     ;;
   stop)
     eject
@@ -47,6 +56,6 @@ case "${1:-}" in
     fi
     ;;
   *)
-    echo "uso: $0 start CARPETA_DE_DATOS | eject | stop" >&2; exit 2
+    echo "uso: $0 start CARPETA_DE_DATOS | eject | unplug | stop" >&2; exit 2
     ;;
 esac

@@ -1,6 +1,6 @@
 # Sourced by the start, installer and test commands: makes the stand-ins' data (stubs/setup.sh), starts
 # the web server stand-in and exports what the manager runs with: the SoftHSM2 token, the asepkcs.dll
-# link on LD_LIBRARY_PATH, the kernel32 stand-in in LD_PRELOAD, http_proxy pointing at the web server,
+# stand-in on LD_LIBRARY_PATH, the kernel32 stand-in in LD_PRELOAD, http_proxy pointing at the web server,
 # regsvr32.exe on PATH and MONO_IOMAP=all. stop_stand_ins stops what it started.
 root=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
 run="${BRIVIVIA_RUN:-$root/run}"

@@ -4,9 +4,9 @@
 #             "Juan Perez (FIRMA)" and "Juan Perez (AUTENTICACION)"
 #   run/card  the virtual card's data folder: stubs/card-data plus the two certificates (DER)
 #   run/softhsm  SoftHSM2's configuration and token "BRIVIVIA" (SO PIN 12345678, user PIN 1234) with both
-#             key pairs and certificates imported by pkcs11-tool, each pair under its own CKA_ID; it stands
-#             in for the card's PKCS#11 module
-#   run/lib/asepkcs.dll  a link to SoftHSM2's library under the module's name (for LD_LIBRARY_PATH)
+#             key pairs and certificates imported by pkcs11-tool, each pair under its own CKA_ID, and the
+#             enrolled finger's file huella (the user PIN)
+#   run/lib/asepkcs.dll  the card module's stand-in (stubs/asepkcs) over SoftHSM2, built with gcc (for LD_LIBRARY_PATH)
 #   run/lib/libkernel32.so  the kernel32 stand-in (stubs/kernel32), built with gcc, for LD_PRELOAD
 #   run/www   what the web server stand-in serves: stubs/www and the CA's CRL (brivivia.crl), which
 #             revokes "Juan Perez (AUTENTICACION)"; both certificates name it as their CRL distribution point
@@ -42,8 +42,14 @@ mkdir -p "$run/www"
 cp -r "$root"/stubs/www/* "$run/www/"
 openssl crl -in "$pki/crl.pem" -outform DER -out "$run/www/brivivia.crl"
 mkdir -p "$run/lib"
-[ "$run/lib/libkernel32.so" -nt "$root/stubs/kernel32/kernel32.c" ] ||
-  gcc -shared -fPIC -O2 -o "$run/lib/libkernel32.so" "$root/stubs/kernel32/kernel32.c"
+# The C stand-ins, built when their source is newer. An older run/ holds asepkcs.dll as a link to SoftHSM2's
+# library: the link is removed, never written through.
+build() {
+  [ ! -L "$run/lib/$1" ] && [ "$run/lib/$1" -nt "$root/stubs/$2" ] ||
+    { rm -f "$run/lib/$1"; gcc -shared -fPIC -O2 -I/usr/include/p11-kit-1 -o "$run/lib/$1" "$root/stubs/$2"; }
+}
+build libkernel32.so kernel32/kernel32.c
+build asepkcs.dll asepkcs/asepkcs.c
 
 if [ ! -f "$card/datos.txt" ]; then
   mkdir -p "$card"
@@ -54,7 +60,6 @@ fi
 
 hsm="$run/softhsm"
 lib=/usr/lib/softhsm/libsofthsm2.so
-ln -sf "$lib" "$run/lib/asepkcs.dll"
 if [ ! -f "$hsm/softhsm2.conf" ]; then
   mkdir -p "$hsm/tokens"
   printf 'directories.tokendir = %s/tokens\nobjectstore.backend = file\nlog.level = ERROR\n' "$hsm" > "$hsm/softhsm2.conf"
@@ -68,4 +73,5 @@ if [ ! -f "$hsm/softhsm2.conf" ]; then
     pkcs11-tool --module "$lib" --token-label BRIVIVIA --login --pin 1234 --write-object "$pki/$who.der" \
       --type cert --id "$id" --label "$label" > /dev/null
   done
+  printf 1234 > "$hsm/huella"
 fi

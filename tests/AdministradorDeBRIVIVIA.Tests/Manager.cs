@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -82,8 +83,9 @@ namespace AdministradorDeBRIVIVIA.Tests
     }
 
     /// <summary>
-    /// Starts the manager as Main does, with the token's reader already chosen, and keeps its module
-    /// for the other tests (the module is initialized once per process).
+    /// Starts the manager as Main does, with the card in its reader (stubs/card.sh, as the start command does) and
+    /// the token's reader already chosen, and keeps its module for the other tests (the module is initialized once
+    /// per process).
     /// </summary>
     public class ManagerFixture : IDisposable
     {
@@ -91,10 +93,12 @@ namespace AdministradorDeBRIVIVIA.Tests
         public readonly pkcsharp11.Module Module;
         public readonly Slot TokenSlot;
         public static readonly string NameData = Application.LocalUserAppDataPath + "/name.data";
+        public static readonly string Run = Environment.GetEnvironmentVariable("BRIVIVIA_RUN");
 
         public ManagerFixture()
         {
             MessageBoxes.Watch();
+            Card("start " + Path.Combine(Run, "card"));
             Gui = new BRIVIVIAManagerLiteGUI();
             IntPtr handle = Gui.Handle;
             // The reader choice was put off before (SelectDisp's "Más tarde"), so no dialog opens.
@@ -102,13 +106,31 @@ namespace AdministradorDeBRIVIVIA.Tests
             Priv.Call(Gui, "BRIVIVIAManagerLiteGUI_Load", null, EventArgs.Empty);
             Module = Priv.Get<pkcsharp11.Module>(Gui, "cryptoki");
             TokenSlot = Module.GetSlotList(true).First(s => s.Token.TokenInfo.Label == "BRIVIVIA");
-            Priv.Get<ReaderMonitor>(Gui, "readerMonitor").Stop();
-            Priv.Get<BRIVIVIAMonitor>(Gui, "briviviaMonitor").Stop();
+            // Stopped once their threads run (a thread that starts later runs on), so that they take no slot event.
+            ReaderMonitor readers = Priv.Get<ReaderMonitor>(Gui, "readerMonitor");
+            BRIVIVIAMonitor cards = Priv.Get<BRIVIVIAMonitor>(Gui, "briviviaMonitor");
+            SpinWait.SpinUntil(() => readers.monitoring && cards.monitoring, 5000);
+            readers.Stop();
+            cards.Stop();
+            readers.monitorthread.Join();
+            cards.monitorthread.Join();
         }
 
         public void Dispose()
         {
             Module.Finalize_();
+            Card("stop");
+        }
+
+        /// <summary>Runs stubs/card.sh: the card and its reader, for PC/SC and for the card's module.</summary>
+        public static void Card(string args)
+        {
+            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/card.sh");
+            using (Process p = Process.Start(new ProcessStartInfo("bash", script + " " + args) { UseShellExecute = false }))
+            {
+                p.WaitForExit();
+                Assert.Equal(0, p.ExitCode);
+            }
         }
     }
 

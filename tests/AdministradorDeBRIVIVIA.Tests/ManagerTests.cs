@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
@@ -85,19 +87,28 @@ namespace AdministradorDeBRIVIVIA.Tests
         [Fact]
         public void ReaderMonitorFindsTheChosenReader()
         {
-            File.WriteAllText(ManagerFixture.NameData, TokenReader + "\n");
+            string reader = TokenReader;
+            File.WriteAllText(ManagerFixture.NameData, reader + "\n");
             ReaderMonitor monitor = new ReaderMonitor(fx.Module);
-            ReaderStatusEventArgs inserted = null;
-            using (ManualResetEvent seen = new ManualResetEvent(false))
+            ReaderStatusEventArgs inserted = null, removed = null;
+            using (AutoResetEvent seen = new AutoResetEvent(false))
             {
                 monitor.ReaderInserted += (s, e) => { inserted = e; seen.Set(); };
-                monitor.ReaderRemoved += (s, e) => { };
+                monitor.ReaderRemoved += (s, e) => { removed = e; seen.Set(); };
                 monitor.Start();
+                Assert.True(seen.WaitOne(5000));
+
+                // The reader unplugged, then plugged in again with the card.
+                ManagerFixture.Card("unplug");
+                Assert.True(seen.WaitOne(5000));
+                Assert.False(monitor.readerConnected);
+                Assert.Empty(removed.CheckedList);
+                ManagerFixture.Card("start " + Path.Combine(ManagerFixture.Run, "card"));
                 Assert.True(seen.WaitOne(5000));
                 monitor.Stop();
             }
             Assert.True(monitor.readerConnected);
-            Assert.Equal(TokenReader, inserted.CheckedList.Single().SlotInfo.SlotDescription);
+            Assert.Equal(reader, inserted.CheckedList.Single().SlotInfo.SlotDescription);
 
             File.WriteAllText(ManagerFixture.NameData, "XXXXX\n");
             ReaderMonitor putOff = new ReaderMonitor(fx.Module);
@@ -109,31 +120,32 @@ namespace AdministradorDeBRIVIVIA.Tests
         }
 
         [Fact]
-        public void CardMonitorFollowsTheSlotList()
+        public void CardMonitorFollowsTheCardAndTheSlotList()
         {
+            while (fx.Module.GetSlotEvent(true) != null) { } // left by earlier tests
             BRIVIVIAMonitor monitor = new BRIVIVIAMonitor(fx.Module);
-            var slots = new System.Collections.Generic.List<Slot> { fx.TokenSlot };
-            CardStatusEventArgs inserted = null, removed = null;
+            var seen = new ConcurrentQueue<CardStatusEventArgs>();
+            monitor.CardInserted += (s, e) => seen.Enqueue(e);
+            monitor.CardRemoved += (s, e) => seen.Enqueue(e);
+            Func<int, CardStatusEventArgs> wait = n => { Assert.True(SpinWait.SpinUntil(() => seen.Count == n, 5000)); return seen.Last(); };
             // A list given before the start is reported at once and again on the first pass, which
             // is the one that remembers the slot.
-            using (CountdownEvent inEvent = new CountdownEvent(2))
-            using (ManualResetEvent outEvent = new ManualResetEvent(false))
-            {
-                monitor.CardInserted += (s, e) => { inserted = e; inEvent.Signal(); };
-                monitor.CardRemoved += (s, e) => { removed = e; outEvent.Set(); };
-                monitor.UpdateBRIVIVIAMonitor(slots);
-                monitor.Start();
-                Assert.True(inEvent.Wait(5000));
-                Assert.Same(fx.TokenSlot, inserted.slot);
-                Assert.Equal(1, monitor.GetBRIVIVIAListSize());
+            monitor.UpdateBRIVIVIAMonitor(new List<Slot> { fx.TokenSlot });
+            monitor.Start();
+            Assert.Same(fx.TokenSlot, wait(2).slot);
+            Assert.Equal(1, monitor.GetBRIVIVIAListSize());
 
-                // The pass records the list size right after raising the event.
-                Thread.Sleep(300);
-                monitor.RemoveBRIVIVIAMonitor(fx.TokenSlot);
-                Assert.True(outEvent.WaitOne(5000));
-                monitor.Stop();
-            }
-            Assert.Equal("BRIVIVIA", removed.token.TokenInfo.Label);
+            // The card taken out and put back: the module's slot events.
+            ManagerFixture.Card("eject");
+            Assert.NotNull(wait(3).token);
+            Assert.Equal(0, monitor.GetBRIVIVIAListSize());
+            ManagerFixture.Card("start " + Path.Combine(ManagerFixture.Run, "card"));
+            Assert.Same(fx.TokenSlot, wait(4).slot);
+
+            // The slot taken out of the list.
+            monitor.RemoveBRIVIVIAMonitor(fx.TokenSlot);
+            Assert.Equal("BRIVIVIA", wait(5).token.TokenInfo.Label);
+            monitor.Stop();
         }
 
         [Fact]
@@ -219,6 +231,76 @@ namespace AdministradorDeBRIVIVIA.Tests
             }
             Assert.Equal("1234", Encoding.UTF8.GetString(PinBackup(session).Value.Value));
             session.Logout();
+        }
+
+        [Fact]
+        public void FingerLogsInAndRecoversTheStoredPin()
+        {
+            Session session = fx.TokenSlot.Token.OpenSession(false);
+            // A PIN login keeps the PIN in its backup object.
+            using (LoginPINDialog dialog = new LoginPINDialog(session, UserType.CKU_USER, 10))
+            {
+                Priv.Get<TextBox>(dialog, "textBoxPIN").Text = "1234";
+                Priv.Click(dialog, "buttonLogin_Click");
+            }
+            session.Logout();
+
+            using (LoginPINDialog dialog = new LoginPINDialog(session, UserType.CKU_USER, 10))
+            {
+                Priv.Click(dialog, "buttonBiometricLogin_Click");
+                Assert.Equal(DialogResult.OK, dialog.DialogResult);
+            }
+            Assert.Equal(CKS.CKS_RW_USER_FUNCTIONS, session.SessionInfo.State);
+            session.Logout();
+
+            // ¿No recuerda su PIN anterior? and Mostrar PIN Actual, each after its question.
+            using (ChangeUserPin dialog = new ChangeUserPin(session))
+            {
+                Priv.Call(dialog, "linkLabelNoRecuerdaPINAnterior_LinkClicked", null, null);
+                Assert.Equal("1234", Priv.Get<TextBox>(dialog, "textBoxOldPIN").Text);
+            }
+            ShowCurrentPin(session);
+            Assert.Equal("Su PIN actual es:\n\n     1234", MessageBoxes.Take().Last());
+        }
+
+        [Fact]
+        public void WithheldFingerShowsTheCodesErrors()
+        {
+            string finger = Path.Combine(ManagerFixture.Run, "softhsm/huella");
+            File.Move(finger, finger + ".retirada");
+            try
+            {
+                Session session = fx.TokenSlot.Token.OpenSession(false);
+                using (LoginPINDialog dialog = new LoginPINDialog(session, UserType.CKU_USER, 10))
+                {
+                    Priv.Click(dialog, "buttonBiometricLogin_Click");
+                    Assert.Equal(9, dialog.NumberOfRetries);
+                }
+                Assert.Equal("La huella ingresada no es válida.", MessageBoxes.Take().Single());
+
+                using (ChangeUserPin dialog = new ChangeUserPin(session))
+                    Priv.Call(dialog, "linkLabelNoRecuerdaPINAnterior_LinkClicked", null, null);
+                ShowCurrentPin(session);
+                // Each after its question; the counters come from the card's LASER applet.
+                string error = "La PIN o huella ingresada no es válida. Restan 3 intentos de ingreso de PIN y 5 intentos de ingreso de huella.";
+                string[] shown = MessageBoxes.Take();
+                Assert.Equal(4, shown.Length);
+                Assert.Equal(error, shown[1]);
+                Assert.Equal(error, shown[3]);
+            }
+            finally
+            {
+                File.Move(finger + ".retirada", finger);
+            }
+        }
+
+        static void ShowCurrentPin(Session session)
+        {
+            using (BRIVIVIAManagerLiteGUI gui = new BRIVIVIAManagerLiteGUI())
+            {
+                Priv.Set(gui, "session", session);
+                Priv.Click(gui, "buttonMostrarPINActual_Click");
+            }
         }
 
         [Fact]
