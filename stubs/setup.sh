@@ -8,6 +8,7 @@
 #             enrolled finger's file huella (the user PIN)
 #   run/lib/asepkcs.dll  the card module's stand-in (stubs/asepkcs) over SoftHSM2, built with gcc (for LD_LIBRARY_PATH)
 #   run/lib/libkernel32.so  the kernel32 stand-in (stubs/kernel32), built with gcc, for LD_PRELOAD
+#   run/lib/libCryptUI.so  the CryptUI.dll stand-in (stubs/cryptui), built with gcc (for LD_LIBRARY_PATH)
 #   run/www   what the web server stand-in serves: stubs/www and the CA's CRL (brivivia.crl), which
 #             revokes "Juan Perez (AUTENTICACION)"; both certificates name it as their CRL distribution point
 # Use it with: export SOFTHSM2_CONF=run/softhsm/softhsm2.conf LD_LIBRARY_PATH=run/lib
@@ -49,6 +50,7 @@ build() {
     { rm -f "$run/lib/$1"; gcc -shared -fPIC -O2 -I/usr/include/p11-kit-1 -o "$run/lib/$1" "$root/stubs/$2"; }
 }
 build libkernel32.so kernel32/kernel32.c
+build libCryptUI.so cryptui/cryptui.c
 build asepkcs.dll asepkcs/asepkcs.c
 
 if [ ! -f "$card/datos.txt" ]; then

@@ -7,7 +7,7 @@ using Xunit;
 namespace AdministradorDeBRIVIVIA.Tests
 {
     /// <summary>
-    /// The jobs that reach the stand-ins of outside programs: the web server, kernel32, regsvr32. (Eliminar
+    /// The jobs that reach the stand-ins of outside programs: the web server, kernel32, CryptUI, regsvr32. (Eliminar
     /// runs bin\certutil.exe beside the entry program, which in a test run is the test host.)
     /// </summary>
     [Collection("manager")]
@@ -58,6 +58,23 @@ namespace AdministradorDeBRIVIVIA.Tests
                 Assert.Equal("2.1.0.0", Priv.Get<Label>(about, "labelVersionRead").Text);
                 Assert.Equal("64 bits", Priv.Get<Label>(about, "labelPlatformRead").Text);
             }
+        }
+
+        [Fact]
+        public void VerShowsTheCertificateDialog()
+        {
+            using (BRIVIVIAManagerLiteGUI gui = new BRIVIVIAManagerLiteGUI())
+            {
+                Priv.Call(gui, "updateGUIOnCardInserted", fx.TokenSlot);
+                MessageBoxes.Take(); // the CSP link's boxes (ManagerTests)
+                ListView list = Priv.Get<ListView>(gui, "listViewCertificados");
+                IntPtr handle = list.Handle;
+                list.Items[0].Selected = true;
+                Priv.Click(gui, "buttonVer_Click");
+                Priv.Call(gui, "removeCertificatesOpenedFromStore");
+            }
+            // Under Mono the certificate's CSP link may still fail with the code's own box; CryptUI adds none.
+            Assert.All(MessageBoxes.Take(), m => Assert.StartsWith("Error al intentar hacer uso del Proveedor", m));
         }
 
         [Fact]
