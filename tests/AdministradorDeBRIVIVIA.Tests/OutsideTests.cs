@@ -14,7 +14,7 @@ namespace AdministradorDeBRIVIVIA.Tests
     public class OutsideTests
     {
         readonly ManagerFixture fx;
-        static readonly string Run = Environment.GetEnvironmentVariable("BRIVIVIA_RUN");
+        static readonly string Run = ManagerFixture.Run;
 
         public OutsideTests(ManagerFixture fx)
         {
