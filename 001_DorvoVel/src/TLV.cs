@@ -39,7 +39,7 @@ namespace DorvoVel
 
         /// <summary>
         /// Builds an element from parts without parsing, so no children are set up whatever the
-        /// tag; a zero length leaves the value null.
+        /// tag; a zero length leaves the value empty.
         /// </summary>
         public TLV(byte tag, short length, byte[] value)
         {
@@ -50,6 +50,8 @@ namespace DorvoVel
                 value_ = new byte[length_ + 1];
                 Array.Copy(value, 0, value_, 0, length_);
             }
+            else
+                value_ = new byte[0];
         }
 
 
@@ -70,7 +72,7 @@ namespace DorvoVel
             while (byteCount < totalLength) {
                 tmpTag = buf[ptr++];
                 tmpLength = (buf[ptr++] & 0xff);
-                if (tmpLength == 129 && (buf[ptr] & 0xff) > 128) {
+                if (tmpLength == 129 && (buf[ptr] & 0xff) >= 128) {
                     tmpLength = (buf[ptr++] & 0xff);
                     tmpLengthFieldLength = 2;
                 }
@@ -118,9 +120,9 @@ namespace DorvoVel
             int ptr = startIndex; // to track the position of pointer
             tag_ = buf[ptr++];
             length_ = (short)(buf[ptr++] & 0xff);
-            // 0x81 is taken as a prefix only when the next byte is above 128; otherwise the length
+            // 0x81 is taken as a prefix only when the next byte is 128 or more; otherwise the length
             // stays 129 and the branch below sets it to 0.
-            if (length_ == 129 && (buf[ptr] & 0xff) > 128) {
+            if (length_ == 129 && (buf[ptr] & 0xff) >= 128) {
                 length_ = (short)(buf[ptr++] & 0xff);
             }
             else if (length_ == 130) {
@@ -306,7 +308,6 @@ namespace DorvoVel
         /// before its children.
         /// </summary>
         public void analyzeTLV() {
-            Int32 indentF = 0;
             TLV tlv = this;
 
             indentF++;
@@ -315,26 +316,26 @@ namespace DorvoVel
             Int32 i = 0;
 
             for (aa = 0;aa < indentF;aa++) 
-                Console.Out.WriteLine("\t");
+                Console.Out.Write("\t");
             Console.Out.WriteLine("TLV tag is " + tlv.getTag() + "\n");
 
             for (aa = 0; aa < indentF; aa++)
-                Console.Out.WriteLine("\t");
+                Console.Out.Write("\t");
             Console.Out.WriteLine("TLV length is " + tlv.getLength()+"\n");
 
 
             byte[] value = tlv.getValue();
 
             for (aa = 0; aa < indentF; aa++)
-                Console.Out.WriteLine("\t");
+                Console.Out.Write("\t");
             Console.Out.WriteLine("TLV value = { ");
 
             for (i = 0; i < tlv.getLength() - 1; i++)
                 Console.Out.WriteLine(value[i] & 0xFF);
-            Console.Out.WriteLine(value[tlv.getLength() - 1]+"}\n\n");
+            Console.Out.WriteLine((tlv.getLength() > 0 ? value[tlv.getLength() - 1].ToString() : "") + "}\n\n");
 
             for (aa = 0; aa < indentF; aa++)
-                Console.Out.WriteLine("\t");
+                Console.Out.Write("\t");
             string str_has_inner_TLVs = (tlv.hasInnerTLVs()) ? "true" : "false";
             Console.Out.WriteLine("has Inner TLVs? \n\n" + str_has_inner_TLVs);
 
@@ -342,7 +343,7 @@ namespace DorvoVel
             Int32 nums = tlv.getNumberOfInnerTLVs();
 
             for (aa = 0; aa < indentF; aa++)
-                Console.Out.WriteLine("\t");
+                Console.Out.Write("\t");
             Console.Out.WriteLine("numberOfInnerTLVs = " + nums + "\n\n");
 
             TLV[] ttlvs = tlv.getInnerTLVs();
@@ -351,7 +352,7 @@ namespace DorvoVel
             // element it is 0, so the null array is never indexed.
             for (i = 0; i < nums; i++) {
                 for (aa = 0; aa < indentF; aa++)
-                    Console.Out.WriteLine("\t");
+                    Console.Out.Write("\t");
                 Console.Out.WriteLine("Analysis of InnerTLVs[" + i + "]:\n");
                 
                 ttlvs[i].analyzeTLV();
@@ -361,6 +362,11 @@ namespace DorvoVel
 
         }
         
+        /// <summary>
+        /// Nesting depth of the analyzeTLV call in progress: each call adds one tab more than its
+        /// parent.
+        /// </summary>
+        private static Int32 indentF = 0;
         private byte tag_;
         private short length_;
         private byte[] value_;

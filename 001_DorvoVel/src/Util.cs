@@ -70,7 +70,7 @@ namespace DorvoVel
                     int LC = cAPDUbytes[4] & 0xFF; // Lc from the Command APDU
 
                     byte[] commandData = new byte[LC];
-                    for (int i = 0; i < LC; i++) // extract the Command Data from the Command APDU
+                    for (int i = 0; i < LC && i + 5 < cAPDUbytes.Length; i++) // extract the Command Data from the Command APDU
                         commandData[i] = cAPDUbytes[i + 5];
 
                     if (LC == cAPDUbytes.Length - 5) // Case 3

@@ -27,6 +27,8 @@ namespace DorvoVel.Tests
         public void CommandWithLcThatFitsNoCaseIsNull()
         {
             Assert.Null(Util.getCommandAPDUfromCAPDUbytes(H("80A4000C01 3001 0000"), SCardProtocol.T1));
+            // Lc 7 with only two data bytes after the header
+            Assert.Null(Util.getCommandAPDUfromCAPDUbytes(H("00A4040007 0102"), SCardProtocol.T1));
         }
 
         [Fact]
@@ -53,7 +55,9 @@ namespace DorvoVel.Tests
         }
 
         [Theory]
+        [InlineData(0, 2)]
         [InlineData(100, 2)]
+        [InlineData(128, 3)]
         [InlineData(200, 3)]
         [InlineData(300, 4)]
         public void TlvLengthFormsDecodeAndReencode(int length, int header)
@@ -80,6 +84,15 @@ namespace DorvoVel.Tests
             Assert.Equal(0x3A, fci.getInnerTLVs()[1].getValueAt(3));
             Assert.False(new TLV(H("5E 01 00")).hasInnerTLVs());
             Assert.Null(fci.getPartOfValue(8, 3));
+            // empty children print, and a child of length 128 (81 80) is counted with its sibling
+            new TLV(H("62 04 80 00 85 00")).analyzeTLV();
+            byte[] big = new byte[137];
+            H("62 81 86 04 81 80").CopyTo(big, 0);
+            H("80 01 05").CopyTo(big, 134);
+            TLV parent = new TLV(big);
+            Assert.Equal(2, parent.getNumberOfInnerTLVs());
+            Assert.Equal(128, parent.getInnerTLVs()[0].getLength());
+            Assert.Equal(H("05"), parent.getInnerTLVs()[1].getValue());
         }
 
         [Fact]
