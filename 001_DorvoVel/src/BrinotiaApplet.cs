@@ -362,9 +362,8 @@ namespace DorvoVel
         /// </summary>
         private byte[] getBrinotiaCAPDU(byte[] methodId)
         {
-            // connectBrinotiaApplet logs its failures and does not rethrow; if brinotiaJCRMI was
-            // never set, the next statement throws NullReferenceException, which the caller's
-            // catch handles.
+            // connectBrinotiaApplet logs and rethrows its failures, which the caller's catch
+            // handles.
             if (!AuthStatus) connectBrinotiaApplet();
 
             byte[] capdu;
@@ -431,11 +430,12 @@ namespace DorvoVel
             }
             catch (Exception e)
             {
-                // Errors are logged and not rethrown; callers learn of them only through
-                // AuthStatus being false or through later commands failing.
+                // Errors are logged and rethrown, so callers stop before sending invoke commands
+                // on the closed session.
                 Card.closeSession();
                 AuthStatus = false;
                 System.Console.Out.WriteLine("Exception:" + e.Message);
+                throw;
             }
         }
 

@@ -648,7 +648,7 @@ namespace DorvoVel
 
                     // Each chunk is appended at count, and the new offset is written big-endian
                     // into P1 and P2 for the next read. After 256 bytes, P1 is 0x01 and P2 is
-                    // 0x00.
+                    // 0x00. A reply without data, such as an error status, ends the reads.
                     res = Card.sendAPDU(read);
 
                     readBytes = res.GetData().Length;
@@ -657,7 +657,7 @@ namespace DorvoVel
                     read[2] = (byte)(((short)count >> 8) & 0xff);
                     read[3] = (byte)((short)count & 0xff);
 
-                } while (count < certSize);
+                } while (count < certSize && readBytes > 0);
 
                 // Scans from index 1 for the byte sequence 00 11 00, stopping once fewer than 10
                 // bytes remain after the index. The two bytes after the sequence are the
