@@ -2,7 +2,8 @@
 # Makes the stand-ins' data under run/ (or $BRIVIVIA_RUN) when it is missing (nothing here is committed):
 #   run/pki   a test CA and two RSA key pairs with their certificates, made with openssl:
 #             "Juan Perez (FIRMA)" and "Juan Perez (AUTENTICACION)"
-#   run/card  the virtual card's data folder: stubs/card-data plus the two certificates (DER)
+#   run/card  the virtual card's data folder: stubs/card-data plus the two certificates (DER) and the
+#             FIRMA key (cert0.key) that the card signs with
 #   run/softhsm  SoftHSM2's configuration and token "BRIVIVIA" (SO PIN 12345678, user PIN 1234) with both
 #             key pairs and certificates imported by pkcs11-tool, each pair under its own CKA_ID, and the
 #             enrolled finger's file huella (the user PIN)
@@ -59,6 +60,7 @@ if [ ! -f "$card/datos.txt" ]; then
   cp "$pki/firma.der" "$card/cert0.der"
   cp "$pki/autenticacion.der" "$card/cert1.der"
 fi
+[ -f "$card/cert0.key" ] || cp "$pki/firma.key" "$card/cert0.key"
 
 hsm="$run/softhsm"
 lib=/usr/lib/softhsm/libsofthsm2.so

@@ -2,8 +2,9 @@
  * Exposes the card through two applet objects. BrinotiaApplet serves the personal data and photo,
  * while LASERApplet serves the certificate list, PIN check and retry counters. sign decodes base64
  * input and chooses a certificate, falling back to the first one LASERApplet has loaded. It then
- * builds a CMS SignedData structure with BouncyCastle and returns its DER encoding as base64, so
- * getNombresCertificados has to run first for the fallback to find anything.
+ * builds a CMS SignedData structure with BouncyCastle, whose signature the card computes with the
+ * PIN, and returns its DER encoding as base64, so getNombresCertificados has to run first for the
+ * fallback to find anything.
  */
 using System;
 using System.Security.Cryptography.X509Certificates;
@@ -12,6 +13,12 @@ using Org.BouncyCastle.X509;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Security;
 using System.Collections;
+using System.IO;
+using System.Security.Cryptography;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
 
 namespace DorvoVel
 {
@@ -143,8 +150,8 @@ namespace DorvoVel
 
         /// <summary>
         /// Decodes dataToSign from base64 and wraps it as the content of a CMS SignedData generated
-        /// with the chosen certificate in its certificate store. Returns the DER encoding as
-        /// single-line base64.
+        /// with the chosen certificate in its certificate store and one signer, the card. Returns
+        /// the DER encoding as single-line base64, or null for invalid base64 or a refused PIN.
         /// </summary>
         public String sign(String dataToSign, String PIN, X509Certificate2 cert)
         {
@@ -154,15 +161,14 @@ namespace DorvoVel
 
             try
             {
-                // On invalid base64 the FormatException is only logged, and hash keeps the value
-                // from the previous call, which is null on the first call.
+                // On invalid base64 the FormatException is logged and sign returns null.
                 hash = Convert.FromBase64String(dataToSign);
             }
             catch (Exception e)
             {
                 Console.Out.WriteLine("Exception: " + e.Message);
                 Console.Out.WriteLine("StackTrace: " + e.StackTrace);
-
+                return null;
             }
             this.PIN_ = PIN;
 
@@ -191,13 +197,24 @@ namespace DorvoVel
             IX509Store certs = X509StoreFactory.Create("CERTIFICATE/Collection",
                 new X509CollectionStoreParameters(certList));
             generator.AddCertificates(certs);
+            generator.AddSignerInfoGenerator(new SignerInfoGeneratorBuilder().Build(
+                new CardSigner(this), DotNetUtilities.FromX509Certificate(cert)));
 
             CmsProcessableByteArray content = new CmsProcessableByteArray(hash);
 
 
             // Generate takes the decoded bytes wrapped in CmsProcessableByteArray and encapsulates
-            // them; the generator holds only the certificate store added above.
-            this.signedData = generator.Generate(content, true);
+            // them; its one signer is CardSigner, so the card signs with the PIN. When the card
+            // refuses (a wrong PIN), the error is logged and sign returns null.
+            try
+            {
+                this.signedData = generator.Generate(content, true);
+            }
+            catch (Exception e)
+            {
+                Console.Out.WriteLine("Exception: " + e.Message);
+                return null;
+            }
 
            
             Console.Out.WriteLine("signedData.getEncoded() = " + Util.byteArrayToHexString(signedData.GetEncoded()));
@@ -216,6 +233,61 @@ namespace DorvoVel
         {
             return laserApplet.verify(dataToVerify, cert);
 
+        }
+
+        /// <summary>
+        /// The signer of sign's CMS: the generator writes the signed attributes into
+        /// hash2signbuffer, and GetResult has LASERApplet sign their SHA-1 hash on the card with
+        /// the PIN of the sign call (SHA-1 with RSA).
+        /// </summary>
+        private class CardSigner : ISignatureFactory, IStreamCalculator, IBlockResult
+        {
+            private BRIVIVIA brivivia;
+            private MemoryStream stream;
+
+            public CardSigner(BRIVIVIA brivivia)
+            {
+                this.brivivia = brivivia;
+                stream = new MemoryStream(brivivia.hash2signbuffer);
+                stream.SetLength(0);
+            }
+
+            public object AlgorithmDetails
+            {
+                get { return new AlgorithmIdentifier(PkcsObjectIdentifiers.Sha1WithRsaEncryption, DerNull.Instance); }
+            }
+
+            public IStreamCalculator CreateCalculator()
+            {
+                return this;
+            }
+
+            public Stream Stream
+            {
+                get { return stream; }
+            }
+
+            public object GetResult()
+            {
+                // The generator has closed the stream; ToArray still gives what it wrote.
+                brivivia.hash2sign_index = stream.ToArray().Length;
+                brivivia.hash2sign = SHA1.Create().ComputeHash(brivivia.hash2signbuffer, 0, brivivia.hash2sign_index);
+                brivivia.signedHash = brivivia.laserApplet.sign(brivivia.hash2sign, brivivia.PIN_, brivivia.cert_);
+                if (brivivia.signedHash == null)
+                    throw new CmsException("La tarjeta no firmó los datos");
+                return this;
+            }
+
+            public byte[] Collect()
+            {
+                return brivivia.signedHash;
+            }
+
+            public int Collect(byte[] destination, int offset)
+            {
+                Array.Copy(brivivia.signedHash, 0, destination, offset, brivivia.signedHash.Length);
+                return brivivia.signedHash.Length;
+            }
         }
     }
 

@@ -8,6 +8,8 @@
  *              applet out, checksumErroneo=si spoils the checksum of every Brinotia reply
  *   foto.jpg   the holder's photo
  *   *.der      the certificates of the public folder, in name order (files 8400, 8401, ...)
+ *   cert0.key  the PEM private key of the first certificate: file 0041 of the private folder, which
+ *              the PSO command signs with (PKCS#1 v1.5 over a SHA-1 DigestInfo) once the PIN is verified
  * Tries changed by VERIFY are kept in memory while it runs.
  */
 using System;
@@ -17,6 +19,10 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Encodings;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.OpenSsl;
 
 namespace VirtualCard
 {
@@ -36,6 +42,9 @@ namespace VirtualCard
         byte[] foto;
         List<byte[]> certFiles = new List<byte[]>();
         int pinTries, pinMax, bioTries, bioMax;
+        AsymmetricKeyParameter clave;
+        bool pinVerified = false;
+        static readonly byte[] SHA1_DIGEST_INFO = { 0x30, 0x21, 0x30, 0x09, 0x06, 0x05, 0x2B, 0x0E, 0x03, 0x02, 0x1A, 0x05, 0x00, 0x04, 0x14 };
 
         string applet = "";
         int folder = 0x3F00;
@@ -80,6 +89,10 @@ namespace VirtualCard
                 Array.Copy(cert, 0, file, 6, cert.Length);
                 certFiles.Add(file);
             }
+            string clavePath = Path.Combine(folder, "cert0.key");
+            if (File.Exists(clavePath))
+                using (StreamReader pem = File.OpenText(clavePath))
+                    clave = (AsymmetricKeyParameter)new PemReader(pem).ReadObject();
             pinMax = number("pinMaximo", 10);
             pinTries = number("pinIntentos", pinMax);
             bioMax = number("huellaMaximo", 10);
@@ -128,6 +141,7 @@ namespace VirtualCard
                     {
                         // power off, power on or reset: the applets are deselected
                         applet = "";
+                        pinVerified = false;
                         Console.WriteLine("Tarjeta: control " + message[0]);
                     }
                 }
@@ -193,6 +207,7 @@ namespace VirtualCard
                 {
                     applet = "LASER";
                     folder = 0x3F00;
+                    pinVerified = false;
                     return status(0x9000);
                 }
                 if (data.SequenceEqual(BRINOTIA_AID))
@@ -217,6 +232,7 @@ namespace VirtualCard
                     case 0x30: return directory();
                     case 0xB0: return readBinary((apdu[2] << 8) | apdu[3], apdu.Length > 4 && apdu[4] != 0 ? apdu[4] : 256);
                     case 0x20: return verify(data);
+                    case 0x2A: return sign(data);
                 }
             }
             return status(0x6D00);
@@ -315,6 +331,11 @@ namespace VirtualCard
                 return status(0x9000, keyFci(pinTries, pinMax));
             if (id == 0x0023)
                 return status(0x9000, keyFci(bioTries, bioMax));
+            if (id == 0x0041 && folder == 0x3002 && clave != null)
+            {
+                selectedFile = id;
+                return status(0x9000);
+            }
             int index = id - 0x8400;
             if (folder == 0x3001 && index >= 0 && index < certFiles.Count)
             {
@@ -361,11 +382,26 @@ namespace VirtualCard
             if (datos.TryGetValue("pin", out expected) && Encoding.UTF8.GetString(pin) == expected)
             {
                 pinTries = pinMax;
+                pinVerified = true;
                 return status(0x9000);
             }
             pinTries--;
             Console.WriteLine("Tarjeta: PIN erróneo, quedan " + pinTries);
             return status(0x63C0 | pinTries);
+        }
+
+        byte[] sign(byte[] data)
+        {
+            // data: tag 80, the length (one byte, or 81 and one byte), the SHA-1 hash
+            if (!pinVerified || selectedFile != 0x0041)
+                return status(0x6982);
+            int start = data.Length > 1 && data[1] == 0x81 ? 3 : 2;
+            byte[] digestInfo = new byte[SHA1_DIGEST_INFO.Length + data.Length - start];
+            Array.Copy(SHA1_DIGEST_INFO, digestInfo, SHA1_DIGEST_INFO.Length);
+            Array.Copy(data, start, digestInfo, SHA1_DIGEST_INFO.Length, data.Length - start);
+            Pkcs1Encoding rsa = new Pkcs1Encoding(new RsaEngine());
+            rsa.Init(true, clave);
+            return status(0x9000, rsa.ProcessBlock(digestInfo, 0, digestInfo.Length));
         }
 
         #endregion

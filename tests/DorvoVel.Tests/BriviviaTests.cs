@@ -98,8 +98,12 @@ namespace DorvoVel.Tests
             CmsSignedData cms = new CmsSignedData(Convert.FromBase64String(signed));
             Assert.Equal("hola", Encoding.UTF8.GetString((byte[])cms.SignedContent.GetContent()));
             Assert.Equal(stack.Certs[0], cms.GetCertificates("Collection").GetMatches(null).Cast<object>().Single());
-            // sign's output carries no signer
-            Assert.False(card.verify(signed, Cert(0)));
+            // the card signs with the key of the first certificate
+            Assert.True(card.verify(signed, Cert(0)));
+            Assert.False(card.verify(signed, Cert(1)));
+            // a wrong PIN or data that is not base64 gives no CMS
+            Assert.Null(card.sign(Convert.ToBase64String(Encoding.UTF8.GetBytes("hola")), "9999", null));
+            Assert.Null(card.sign("no es base64!", "1234", null));
 
             CmsSignedDataGenerator gen = new CmsSignedDataGenerator();
             gen.AddSigner(stack.SignKey, stack.Certs[0], CmsSignedGenerator.DigestSha256);

@@ -39,6 +39,7 @@ namespace DorvoVel.Tests
                 Certs[i] = new X509CertificateParser().ReadCertificate(File.ReadAllBytes(Path.Combine(pki, names[i] + ".der")));
                 File.Copy(Path.Combine(pki, names[i] + ".der"), Path.Combine(Folder, "cert" + i + ".der"), true);
             }
+            File.Copy(Path.Combine(pki, "firma.key"), Path.Combine(Folder, "cert0.key"), true);
             using (StreamReader pem = File.OpenText(Path.Combine(pki, "firma.key")))
                 SignKey = (AsymmetricKeyParameter)new PemReader(pem).ReadObject();
             using (Bitmap bmp = new Bitmap(40, 50))
