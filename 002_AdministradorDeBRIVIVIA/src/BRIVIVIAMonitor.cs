@@ -3,7 +3,9 @@
  * CardRemoved as cards come and go. UpdateBRIVIVIAMonitor hands over the list by reference, and
  * AddBRIVIVIAMonitor and RemoveBRIVIVIAMonitor change that same object, so the thread sees their changes
  * on its next pass. Each pass sleeps a second, compares the list size with the previous pass, then
- * asks the module for a slot event and reacts to it. Stop only clears the flag the loop tests.
+ * asks the module for a slot event and reacts to it; it reads a copy of the list, which the caller may
+ * change meanwhile. Stop only clears the flag the loop tests; a loop also ends once Start has given
+ * its place to a new thread.
  */
 using System;
 using System.Collections.Generic;
@@ -61,7 +63,7 @@ namespace AdministradorDeBRIVIVIA
         {
             int i = 0;
 
-            foreach( Slot s in CheckedSlotList )
+            foreach( Slot s in CheckedSlotList.ToArray() )
             {
                 if( s.SlotInfo.IsTokenPresent == true )
                     i++;
@@ -91,8 +93,9 @@ namespace AdministradorDeBRIVIVIA
         }
 
         /// <summary>
-        /// A running monitor is stopped by its flag only, and the old thread is not joined;
-        /// Monitoring reads false until the new thread sets it.
+        /// A running monitor is stopped by its flag only, and the old thread is not joined: it ends
+        /// its loop on its next check, as it is no longer monitorthread. Monitoring reads false
+        /// until the new thread sets it.
         /// </summary>
         public void Start()
         {
@@ -112,21 +115,24 @@ namespace AdministradorDeBRIVIVIA
         private void StartMonitor()
         {
             // Holds the list count recorded at the last size change, not a token count, so a first
-            // pass with a non-empty list enters the growth branch.
+            // pass with a non-empty list enters the growth branch unless the start already reported
+            // the card.
             int iTokensPresent = 0;
             Token p_token = null;
             Slot p_slot = null;
             monitoring = true;
 
             // Only the last slot in the list is checked here; if it holds a card, CardInserted
-            // fires and its token is kept while p_slot stays null.
+            // fires and its slot, its token and the list count are kept.
             if( CheckedSlotList != null && CheckedSlotList.Count > 0 && CheckedSlotList[ CheckedSlotList.Count - 1 ].SlotInfo.IsTokenPresent == true )
             {
                 
-                CardInserted(this, new CardStatusEventArgs( CheckedSlotList[ CheckedSlotList.Count - 1 ] ));
-                p_token = CheckedSlotList[ CheckedSlotList.Count - 1 ].Token;
+                CardInserted?.Invoke(this, new CardStatusEventArgs( CheckedSlotList[ CheckedSlotList.Count - 1 ] ));
+                p_slot = CheckedSlotList[ CheckedSlotList.Count - 1 ];
+                p_token = p_slot.Token;
+                iTokensPresent = CheckedSlotList.Count;
             }
-            while( Monitoring )
+            while( Monitoring && monitorthread == Thread.CurrentThread )
             {
                 Thread.Sleep( 1000 );
                 try
@@ -138,7 +144,7 @@ namespace AdministradorDeBRIVIVIA
                     {
 
                         Slot aslot = null;
-                        foreach( Slot s in CheckedSlotList )
+                        foreach( Slot s in CheckedSlotList.ToArray() )
                         {
                             if( s == p_slot )
                             {
@@ -148,7 +154,7 @@ namespace AdministradorDeBRIVIVIA
 
                         if( aslot == null && p_slot != null )
                         {
-                            CardRemoved(this, new CardStatusEventArgs( p_token ));
+                            CardRemoved?.Invoke(this, new CardStatusEventArgs( p_token ));
                             p_token = null;
                             p_slot = null;
                         }
@@ -157,11 +163,11 @@ namespace AdministradorDeBRIVIVIA
                     }
 
                     // The list grew: the last slot in list order that holds a card becomes
-                    // current, after CardRemoved for any remembered slot.
+                    // current, after CardRemoved for any other remembered slot.
                     if( CheckedSlotList != null && CheckedSlotList.Count > iTokensPresent )
                     {
                         Slot s_Slot = null;
-                        foreach( Slot s in CheckedSlotList )
+                        foreach( Slot s in CheckedSlotList.ToArray() )
                         {
                             if( s.SlotInfo.IsTokenPresent == true )
                             {
@@ -169,13 +175,13 @@ namespace AdministradorDeBRIVIVIA
                             }
                         }
 
-                        if( s_Slot != null )
+                        if( s_Slot != null && s_Slot != p_slot )
                         {
                             if( p_slot != null )
                             {
-                                CardRemoved(this, new CardStatusEventArgs( p_token ));
+                                CardRemoved?.Invoke(this, new CardStatusEventArgs( p_token ));
                             }
-                            CardInserted(this, new CardStatusEventArgs( s_Slot ));
+                            CardInserted?.Invoke(this, new CardStatusEventArgs( s_Slot ));
                             p_token = s_Slot.Token;
                             p_slot = s_Slot;
 
@@ -188,7 +194,7 @@ namespace AdministradorDeBRIVIVIA
                     uint? slotEvent = cryptoki.GetSlotEvent( true );
                     if( slotEvent.HasValue && CheckedSlotList != null )
                     {
-                        foreach( Slot s in CheckedSlotList )
+                        foreach( Slot s in CheckedSlotList.ToArray() )
                         {
                             if( slotEvent.Value == s.SlotId )
                             {
@@ -198,20 +204,21 @@ namespace AdministradorDeBRIVIVIA
                                     // insertion, so one card is current at a time.
                                     if( p_token != null )
                                     {
-                                        CardRemoved(this, new CardStatusEventArgs( p_token ));
+                                        CardRemoved?.Invoke(this, new CardStatusEventArgs( p_token ));
                                     }
-                                    CardInserted(this, new CardStatusEventArgs( s ));
+                                    CardInserted?.Invoke(this, new CardStatusEventArgs( s ));
                                     p_token = s.Token;
                                     p_slot = s;
                                 }
                                 else
                                 {
-                                    // Passes the event slot's own token, clears p_token but not
-                                    // p_slot, and fires only when CardRemoved has subscribers.
+                                    // Passes the remembered token, clears both remembered values,
+                                    // and fires only when CardRemoved has subscribers.
                                     if( s.SlotInfo.IsTokenPresent == false && CardRemoved != null )
                                     {
-                                        CardRemoved(this, new CardStatusEventArgs( s.Token ));
+                                        CardRemoved(this, new CardStatusEventArgs( p_token ));
                                         p_token = null;
+                                        p_slot = null;
                                     }
                                 }
                             }
@@ -225,7 +232,8 @@ namespace AdministradorDeBRIVIVIA
                     var errorCode = ex.ErrorCode;
                 }
             }
-            monitoring = false;
+            if( monitorthread == Thread.CurrentThread )
+                monitoring = false;
         }
     }
 }

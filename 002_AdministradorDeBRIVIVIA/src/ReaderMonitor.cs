@@ -2,7 +2,8 @@
  * Watches the module's slot list on a background thread for the reader chosen in SelectDisp, whose
  * description is the text of name.data ("XXXXX" when the choice was put off). When slots of that
  * reader appear, at start too, it sets readerConnected and raises ReaderInserted with them; when they
- * go, it raises ReaderRemoved with an empty list. Stop only clears the flag the loop tests.
+ * go, it raises ReaderRemoved with an empty list. Stop only clears the flag the loop tests; a loop also
+ * ends once Start has given its place to a new thread.
  */
 using System;
 using System.Collections.Generic;
@@ -58,7 +59,7 @@ namespace AdministradorDeBRIVIVIA
         private void StartMonitor()
         {
             monitoring = true;
-            while( monitoring )
+            while( monitoring && monitorthread == Thread.CurrentThread )
             {
                 try
                 {
@@ -68,12 +69,12 @@ namespace AdministradorDeBRIVIVIA
                     if( checkedList.Count > 0 && !readerConnected )
                     {
                         readerConnected = true;
-                        ReaderInserted( this, new ReaderStatusEventArgs( checkedList ) );
+                        ReaderInserted?.Invoke( this, new ReaderStatusEventArgs( checkedList ) );
                     }
                     else if( checkedList.Count == 0 && readerConnected )
                     {
                         readerConnected = false;
-                        ReaderRemoved( this, new ReaderStatusEventArgs( checkedList ) );
+                        ReaderRemoved?.Invoke( this, new ReaderStatusEventArgs( checkedList ) );
                     }
                 }
                 catch( TokenException )
