@@ -1010,7 +1010,7 @@ namespace AdministradorDeBRIVIVIA
             {
                 // El almacén donde se han guardado los certificados de la BRIVIVIA.
                 X509Store TempStore = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-                OpenFlags flags = OpenFlags.ReadOnly; // Para obtener los certificados almacenados
+                OpenFlags flags = OpenFlags.ReadWrite; // Para obtener y eliminar los certificados almacenados
                 TempStore.Open(flags);
 
                 // Los certificados almacenados
@@ -2388,7 +2388,7 @@ namespace AdministradorDeBRIVIVIA
         {
             DialogResult dlgRes = MessageBox.Show("A continuación se procederá a eliminar las claves privadas que no se " +
                 "" + "" +
-                "encuentren asociadas a ningún certificado." +
+                "encuentren asociadas a ningún certificado, y los certificados que no tengan una clave privada asociada." +
                 "\n¿Desea continuar?", "Advertencia", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
             if (dlgRes == DialogResult.Yes)
             {
@@ -2460,6 +2460,13 @@ namespace AdministradorDeBRIVIVIA
                     }
                 }
 
+                // La lista y el almacén dejan de mostrar los certificados eliminados.
+                this.removeCertificatesOpenedFromStore ();
+                this.certificatesPKCS11.Clear ();
+                this.buscarCertificados ();
+                this.addCertificatesOpenedToStore ();
+                this.refreshListView ();
+
                 MessageBox.Show(
                           "La limpieza de memoria se realizó satisfactoriamente.",
                           "Finalizado", MessageBoxButtons.OK,MessageBoxIcon.Information);
@@ -2483,6 +2490,12 @@ namespace AdministradorDeBRIVIVIA
                 updateGUINoCardPresent();
                 systemTrayNotifyIcon.Icon = new Icon(global::AdministradorDeBRIVIVIA.Properties.Resources.
                          CIPElogoSysTrayRemoved, global::AdministradorDeBRIVIVIA.Properties.Resources.CIPElogoSysTrayInserted.Size);
+
+                // Los monitores del lector anterior se detienen antes de crear los nuevos.
+                if (this.readerMonitor != null)
+                    this.readerMonitor.Stop ();
+                if (this.briviviaMonitor != null)
+                    this.briviviaMonitor.Stop ();
 
                 readerMonitor = new ReaderMonitor(cryptoki);
                 readerMonitor.ReaderInserted += new ReaderInsertedEvent(readerMonitor_ReaderInserted);

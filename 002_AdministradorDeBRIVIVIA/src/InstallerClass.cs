@@ -388,7 +388,7 @@ namespace AdministradorDeBRIVIVIA
             // do not run.
             if (isIDProtectInstalled() == true)
             {
-                throw (new System.Exception("Para instalar AdministradorBRIVIVIA, primero instale IDProtect e intente nuevamente..."));
+                throw (new System.Exception("Para instalar AdministradorBRIVIVIA, primero desinstale IDProtect e intente nuevamente..."));
             }
             base.Commit(savedState);
         }

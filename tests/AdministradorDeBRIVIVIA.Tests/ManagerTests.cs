@@ -82,6 +82,45 @@ namespace AdministradorDeBRIVIVIA.Tests
                 Priv.Click(dialog, "BtnCancelar_Click");
                 Assert.Equal(TokenReader, File.ReadAllText(ManagerFixture.NameData).Trim());
             }
+
+            // Herramientas > Listado de lectores: Aceptar stops the monitors of the reader chosen before.
+            string reader = TokenReader;
+            using (BRIVIVIAManagerLiteGUI gui = new BRIVIVIAManagerLiteGUI())
+            {
+                BRIVIVIAMonitor cards = new BRIVIVIAMonitor(fx.Module);
+                ReaderMonitor readers = new ReaderMonitor(fx.Module);
+                cards.monitoring = readers.monitoring = true;
+                Priv.Set(gui, "cryptoki", fx.Module);
+                Priv.Set(gui, "briviviaMonitor", cards);
+                Priv.Set(gui, "readerMonitor", readers);
+                // Answered from the dialog's own loop once it shows.
+                EventHandler answer = null;
+                answer = (s, e) =>
+                {
+                    SelectDisp open = Application.OpenForms.OfType<SelectDisp>().FirstOrDefault(f => f.Visible);
+                    if (open == null)
+                        return;
+                    Application.Idle -= answer;
+                    Priv.Get<ListView>(open, "listaReaders").Items.Cast<ListViewItem>().First(i => i.Text == reader).Selected = true;
+                    Priv.Get<Button>(open, "BtnAceptar").PerformClick();
+                };
+                Application.Idle += answer;
+                Priv.Click(gui, "listadoDeLectoresToolStripMenuItem_Click");
+                Assert.False(cards.monitoring);
+                Assert.False(readers.monitoring);
+
+                // The new monitors, stopped once they run, with their events let through to the window.
+                ReaderMonitor newReaders = Priv.Get<ReaderMonitor>(gui, "readerMonitor");
+                BRIVIVIAMonitor newCards = Priv.Get<BRIVIVIAMonitor>(gui, "briviviaMonitor");
+                SpinWait.SpinUntil(() => { Application.DoEvents(); return newReaders.monitoring && newCards.monitoring; }, 5000);
+                newReaders.Stop();
+                newCards.Stop();
+                SpinWait.SpinUntil(() => { Application.DoEvents(); return !newReaders.monitorthread.IsAlive && !newCards.monitorthread.IsAlive; }, 5000);
+                Priv.Call(gui, "removeCertificatesOpenedFromStore");
+                // As Cerrar does: a tray icon left visible keeps the process from ending.
+                Priv.Get<NotifyIcon>(gui, "systemTrayNotifyIcon").Visible = false;
+            }
+            File.WriteAllText(ManagerFixture.NameData, "XXXXX\n");
         }
 
         [Fact]
@@ -128,9 +167,14 @@ namespace AdministradorDeBRIVIVIA.Tests
             monitor.CardInserted += (s, e) => seen.Enqueue(e);
             monitor.CardRemoved += (s, e) => seen.Enqueue(e);
             Func<int, CardStatusEventArgs> wait = n => { Assert.True(SpinWait.SpinUntil(() => seen.Count == n, 5000)); return seen.Last(); };
-            // A list given before the start is reported at once and again on the first pass, which
-            // is the one that remembers the slot.
-            monitor.UpdateBRIVIVIAMonitor(new List<Slot> { fx.TokenSlot });
+            // A list given before the start is reported once; a second start replaces the running loop
+            // and reports the card again.
+            List<Slot> list = new List<Slot> { fx.TokenSlot };
+            monitor.UpdateBRIVIVIAMonitor(list);
+            monitor.Start();
+            Assert.Same(fx.TokenSlot, wait(1).slot);
+            Thread.Sleep(1500);
+            Assert.Single(seen);
             monitor.Start();
             Assert.Same(fx.TokenSlot, wait(2).slot);
             Assert.Equal(1, monitor.GetBRIVIVIAListSize());
@@ -142,10 +186,33 @@ namespace AdministradorDeBRIVIVIA.Tests
             ManagerFixture.Card("start " + Path.Combine(ManagerFixture.Run, "card"));
             Assert.Same(fx.TokenSlot, wait(4).slot);
 
-            // The slot taken out of the list.
+            // Another slot put before it leaves the card where it is; the card's slot taken out of the
+            // list and put back.
+            list.Insert(0, fx.Module.GetSlotList(false).First(s => s.SlotId != fx.TokenSlot.SlotId));
+            Thread.Sleep(1500);
+            Assert.Equal(4, seen.Count);
             monitor.RemoveBRIVIVIAMonitor(fx.TokenSlot);
             Assert.Equal("BRIVIVIA", wait(5).token.TokenInfo.Label);
+            monitor.AddBRIVIVIAMonitor(fx.TokenSlot);
+            Assert.Same(fx.TokenSlot, wait(6).slot);
+
+            // Taken out, then its slot leaves the list: the removal is reported once, by one loop.
+            ManagerFixture.Card("eject");
+            Assert.NotNull(wait(7).token);
+            monitor.RemoveBRIVIVIAMonitor(fx.TokenSlot);
+            Thread.Sleep(1500);
             monitor.Stop();
+            Assert.Equal(7, seen.Count);
+
+            // A monitor without handlers runs on when it finds the card.
+            ManagerFixture.Card("start " + Path.Combine(ManagerFixture.Run, "card"));
+            BRIVIVIAMonitor bare = new BRIVIVIAMonitor(fx.Module);
+            bare.UpdateBRIVIVIAMonitor(new List<Slot> { fx.TokenSlot });
+            bare.Start();
+            Thread.Sleep(1500);
+            Assert.True(bare.monitorthread.IsAlive);
+            bare.Stop();
+            bare.monitorthread.Join();
         }
 
         [Fact]
@@ -169,6 +236,14 @@ namespace AdministradorDeBRIVIVIA.Tests
                 Priv.Call(gui, "updateGUIOnCardRemoved", (Token)null);
                 Assert.Empty(list.Items);
                 Assert.Equal("", Priv.Get<Label>(gui, "labelLabelRead").Text);
+                Assert.Equal(0, StoreCount());
+
+                // A different card after this one: its certificates left in the store are taken out.
+                Priv.Call(gui, "updateGUIOnCardInserted", fx.TokenSlot);
+                Assert.Equal(2, StoreCount());
+                Priv.Set(gui, "previousSerials", Priv.Get<List<string>>(gui, "currentsSerials"));
+                Priv.Set(gui, "currentsSerials", new List<string> { "99" });
+                Priv.Call(gui, "eliminarPrevios");
                 Assert.Equal(0, StoreCount());
             }
         }
@@ -388,14 +463,24 @@ namespace AdministradorDeBRIVIVIA.Tests
                 new ByteArrayAttribute((CKA)0x102, orphanId), new ByteArrayAttribute(CKA.CKA_VALUE, cert.Value.Value),
                 new ByteArrayAttribute((CKA)0x101, new byte[] { 0x30, 0x00 }), new ByteArrayAttribute((CKA)0x80, new byte[8]) });
 
+            string[] shown;
             using (BRIVIVIAManagerLiteGUI gui = new BRIVIVIAManagerLiteGUI())
             {
                 Priv.Set(gui, "session", session);
                 Priv.Set(gui, "token", fx.TokenSlot.Token);
                 Priv.Set(gui, "loggedInAsUser", true);
+                Priv.Click(gui, "buttonActualizar_Click");
+                ListView list = Priv.Get<ListView>(gui, "listViewCertificados");
+                Assert.Equal(3, list.Items.Count);
+                MessageBoxes.Take();
                 Priv.Click(gui, "Limpiar_Click");
+                // The certificate without key was named in the question, and leaves the list.
+                shown = MessageBoxes.Take();
+                Assert.Contains("los certificados que no tengan una clave privada asociada", shown.First());
+                Assert.Equal(2, list.Items.Count);
+                Priv.Call(gui, "removeCertificatesOpenedFromStore");
             }
-            Assert.Equal("La limpieza de memoria se realizó satisfactoriamente.", MessageBoxes.Take().Last());
+            Assert.Equal("La limpieza de memoria se realizó satisfactoriamente.", shown.Last());
             var certs = Find<X509PublicKeyCertificate>(session, new ObjectClassAttribute(CKO.CKO_CERTIFICATE));
             Assert.Equal(2, certs.Length);
             Assert.DoesNotContain(certs, c => c.Id.Value.SequenceEqual(orphanId));
