@@ -283,7 +283,8 @@ namespace AdministradorDeBRIVIVIA
         {
             InitializeComponent();
             this.MaximizeBox = false;
-            this.tooltip = new ToolTip();
+            this.components = new System.ComponentModel.Container();
+            this.tooltip = new ToolTip(this.components);
             _session = session;
 
             /* Da el foco al primer control del form y

@@ -74,16 +74,17 @@ namespace AdministradorDeBRIVIVIA
             try
             {
                 // ini - CREACIÓN DE FICHERO
-                StreamWriter file = new StreamWriter( Application.LocalUserAppDataPath + @"\name.data" );
-
-                // The StreamWriter above replaces any earlier file, so the file holds only the
-                // latest description.
-                if( listaReaders.SelectedItems.Count > 0 )
+                using( StreamWriter file = new StreamWriter( Application.LocalUserAppDataPath + @"\name.data" ) )
                 {
-                    Slot s = listaReaders.SelectedItems[0].Tag as Slot;
+                    // The StreamWriter above replaces any earlier file, so the file holds only the
+                    // latest description; it is closed on every path.
+                    if( listaReaders.SelectedItems.Count > 0 )
+                    {
+                        Slot s = listaReaders.SelectedItems[0].Tag as Slot;
 
-                    file.WriteLine( s.SlotInfo.SlotDescription );
-                    file.Close();
+                        file.WriteLine( s.SlotInfo.SlotDescription );
+                        file.Close();
+                    }
                 }
             }
             catch( Exception ex )
