@@ -2463,9 +2463,7 @@ namespace AdministradorDeBRIVIVIA
                 // La lista y el almacén dejan de mostrar los certificados eliminados.
                 this.removeCertificatesOpenedFromStore ();
                 this.certificatesPKCS11.Clear ();
-                this.buscarCertificados ();
-                this.addCertificatesOpenedToStore ();
-                this.refreshListView ();
+                this.buttonActualizar_Click (sender, e);
 
                 MessageBox.Show(
                           "La limpieza de memoria se realizó satisfactoriamente.",
