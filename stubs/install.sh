@@ -8,7 +8,7 @@ trap stop_stand_ins EXIT
 bash "$root/stubs/card.sh" start "$run/card"
 # Programs started by a Windows path ("...\bin\certutil.exe", "...\AdministradorDeBRIVIVIA.exe") get from Mono the
 # wrong application folder; MONO_PATH lets them find the manager's assemblies all the same.
-cd "$(dirname "$(ls -t "$root"/002_AdministradorDeBRIVIVIA/bin/*/net48/AdministradorDeBRIVIVIA.exe | head -1)")"
+cd "$(dirname "$(ls -t "$root"/AdministradorDeBRIVIVIA/bin/*/net48/AdministradorDeBRIVIVIA.exe | head -1)")"
 export MONO_PATH="$PWD"
 [ -n "${DISPLAY:-}" ] || { echo "hace falta un DISPLAY (por ejemplo: xvfb-run -a bash $0)" >&2; exit 2; }
 mono /usr/lib/mono/4.5/installutil.exe AdministradorDeBRIVIVIA.exe
