@@ -32,12 +32,12 @@ namespace DorvoVel
         private CmsSignedData signedData;
 
         /// <summary>
-        /// PIN_ and cert_ keep the inputs of the last sign call; hash holds its decoded content.
+        /// PIN_ and cert_ keep the inputs of the last sign call; decodedData holds its content.
         /// </summary>
         private string PIN_;
         private X509Certificate2 cert_;
         private byte[] signedHash;
-        private byte[] hash;
+        private byte[] decodedData;
         private byte[] hash2sign;
         private byte[] hash2signbuffer = new byte[1024];
         /// <summary>
@@ -162,7 +162,7 @@ namespace DorvoVel
             try
             {
                 // On invalid base64 the FormatException is logged and sign returns null.
-                hash = Convert.FromBase64String(dataToSign);
+                decodedData = Convert.FromBase64String(dataToSign);
             }
             catch (Exception e)
             {
@@ -200,7 +200,7 @@ namespace DorvoVel
             generator.AddSignerInfoGenerator(new SignerInfoGeneratorBuilder().Build(
                 new CardSigner(this), DotNetUtilities.FromX509Certificate(cert)));
 
-            CmsProcessableByteArray content = new CmsProcessableByteArray(hash);
+            CmsProcessableByteArray content = new CmsProcessableByteArray(decodedData);
 
 
             // Generate takes the decoded bytes wrapped in CmsProcessableByteArray and encapsulates

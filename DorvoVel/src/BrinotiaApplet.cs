@@ -9,7 +9,6 @@
  */
 using System;
 using System.Drawing;
-using DorvoVel;
 using System.Text;
 
 namespace DorvoVel
@@ -28,7 +27,7 @@ namespace DorvoVel
         /// </summary>
         static byte APDU_CMD_MASK = 0xFC;
         static byte CLA_ISO7816 = 0x00;
-        static byte CLA_AUTH = (byte)0x80;
+        static byte CLA_AUTH = 0x80;
         static byte INS_AUTH = 0x39;
         /// <summary>
         /// ORed into the CLA of every non-select command in sendBrinotiaAPDU; applied to CLA_AUTH it
@@ -69,7 +68,7 @@ namespace DorvoVel
         /// </summary>
         public static bool AuthStatus = false;
 
-        static byte[] SELECT_BRINOTIA_APPLET = { 0x00, (byte)0xa4, 0X04, 0X00, 0X0B, 0X01, 0X02, 0X03, 0X04, 0X05, 0X06, 0X07, 0X08, 0x15, 0x00, 0x00, 0x00 };
+        static byte[] SELECT_BRINOTIA_APPLET = { 0x00, 0xa4, 0X04, 0X00, 0X0B, 0X01, 0X02, 0X03, 0X04, 0X05, 0X06, 0X07, 0X08, 0x15, 0x00, 0x00, 0x00 };
         static byte[] AUTH_CARD_HOLD = { 0x8c, 0x39, 0x00, 0x00, 0x04, 0x12, 0X34, 0x00, 0x46 };
 
         // identificadores de métodos de JCRMI 
@@ -366,8 +365,6 @@ namespace DorvoVel
             // handles.
             if (!AuthStatus) connectBrinotiaApplet();
 
-            byte[] capdu;
-
             // A new array is built on every call, so sendBrinotiaAPDU can OR its CLA without
             // touching later commands; bytes 7 and 8 are overwritten below with the requested ID
             // whatever the literal holds.
@@ -379,12 +376,10 @@ namespace DorvoVel
                                   BRINOTIA_GET_FECHA_NACIMIENTO_METHOD_ID[0],
                                   BRINOTIA_GET_FECHA_NACIMIENTO_METHOD_ID[1] };
 
-            capdu = sendData;
+            sendData[7] = methodId[0];
+            sendData[8] = methodId[1];
 
-            capdu[7] = methodId[0];
-            capdu[8] = methodId[1];
-
-            return capdu;
+            return sendData;
         }
 
         /// <summary>
@@ -558,7 +553,7 @@ namespace DorvoVel
 
             // With the mask, CLA 0x00 to 0x03 all match, so a select sent with any of those skips
             // the checksum.
-            if (((byte)(buffer[0] & APDU_CMD_MASK)) == CLA_ISO7816 && buffer[1] == INS_SELECT)
+            if ((buffer[0] & APDU_CMD_MASK) == CLA_ISO7816 && buffer[1] == INS_SELECT)
             {
                 return true;
             }

@@ -34,18 +34,18 @@ namespace DorvoVel
             // Each call creates and establishes a new context, replacing the previous one in the
             // static field.
             BRIVIVIAContext.Establish(PCSC.SCardScope.System);
-            string[] nombresLectura = BRIVIVIAContext.GetReaders();
+            string[] nombresLectores = BRIVIVIAContext.GetReaders();
 
             // With no reader the method only logs, so the card and protocol from any earlier
             // session stay in place.
-            if (nombresLectura == null || nombresLectura.Length == 0)
+            if (nombresLectores == null || nombresLectores.Length == 0)
             {
                 Console.WriteLine("Actualmente no hay lectores instalados.");
             }
             else
             {
                 // Only the first listed reader is used.
-                string readerName = nombresLectura[0];
+                string readerName = nombresLectores[0];
 
                 SCardReader myReader = new PCSC.SCardReader(BRIVIVIAContext);
 
@@ -88,12 +88,12 @@ namespace DorvoVel
         {
             PCSC.Iso7816.Response res = null;
 
-            PCSC.Iso7816.CommandApdu sendAPDU = Util.getCommandAPDUfromCAPDUbytes(apduToSend, protocol);
+            PCSC.Iso7816.CommandApdu commandAPDU = Util.getCommandAPDUfromCAPDUbytes(apduToSend, protocol);
 
-            res = Card.BRIVIVIA.Transmit(sendAPDU);
+            res = Card.BRIVIVIA.Transmit(commandAPDU);
 
             // es un caso AD, AE o AF
-            if (!isReadFile(sendAPDU))
+            if (!isReadFile(commandAPDU))
             {
                 // Per ISO 7816-4, 61xx means xx response bytes are waiting and 6Cxx means the
                 // command must be repeated with Le xx; each case is handled once, and the second
@@ -104,22 +104,22 @@ namespace DorvoVel
                     // si ha recibido 61
                     if (res.SW1.Equals((byte)0x61))
                     {
-                        byte[] apduGetResponse = { 0x00, (byte)0xC0, 0x00, 0x00 };
+                        byte[] apduGetResponse = { 0x00, 0xC0, 0x00, 0x00 };
 
-                        sendAPDU = Util.getCommandAPDUfromCAPDUbytes(apduGetResponse, protocol);
+                        commandAPDU = Util.getCommandAPDUfromCAPDUbytes(apduGetResponse, protocol);
 
                         // SW2 gives the number of bytes GET RESPONSE should fetch.
-                        sendAPDU.Le = res.SW2 & 0xFF;
+                        commandAPDU.Le = res.SW2;
 
-                        res = Card.BRIVIVIA.Transmit(sendAPDU);
+                        res = Card.BRIVIVIA.Transmit(commandAPDU);
                     }
                     // el otro había recibido 6C
                     else if (res.SW1.Equals((byte)0x6C))
                     {
                         // manda su petición, al menos con la longitud al BRIVIVIA
                         // esperando que le mande la respuesta o más bits 
-                        sendAPDU.Le = res.SW2;
-                        res = Card.BRIVIVIA.Transmit(sendAPDU);
+                        commandAPDU.Le = res.SW2;
+                        res = Card.BRIVIVIA.Transmit(commandAPDU);
                     }
 
                 }

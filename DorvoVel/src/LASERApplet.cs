@@ -49,28 +49,28 @@ namespace DorvoVel
 
         // Files
 
-        private static byte[] ASEPKCS_FOLDER = new byte[2]   { (byte)0x30, (byte)0x00 };
+        private static byte[] ASEPKCS_FOLDER = new byte[2]   { 0x30, 0x00 };
         /// <summary>
         /// Folder identifiers are written into the last two bytes of a SELECT_FILE copy;
         /// ASEPKCS_FOLDER is selected first, then PUBLIC_FOLDER or PRIVATE_FOLDER inside it.
         /// </summary>
-        private static byte[] PUBLIC_FOLDER = new byte[2]    { (byte)0x30, (byte)0x01 };
-        private static byte[] PRIVATE_FOLDER = new byte[2]   { (byte)0x30, (byte)0x02 };
-        private static byte[] MD_FOLDER = new byte[2]        { (byte)0x30, (byte)0x03 };
+        private static byte[] PUBLIC_FOLDER = new byte[2]    { 0x30, 0x01 };
+        private static byte[] PRIVATE_FOLDER = new byte[2]   { 0x30, 0x02 };
+        private static byte[] MD_FOLDER = new byte[2]        { 0x30, 0x03 };
 
         /// <summary>
         /// Key objects that are selected like files, so their SELECT response carries the attribute
         /// TLV holding the retry counters.
         /// </summary>
-        private static byte[] PIN_FILE = new byte[2]         { (byte)0x00, (byte)0x20 };
-        private static byte[] BIOMETRIC_FILE = new byte[2]   { (byte)0x00, (byte)0x23 };
+        private static byte[] PIN_FILE = new byte[2]         { 0x00, 0x20 };
+        private static byte[] BIOMETRIC_FILE = new byte[2]   { 0x00, 0x23 };
 
         //APDU Commands
         private static byte[] SELECT_ISD = new byte[] {
-			(byte)0x00, (byte)0xa4, (byte)0x04, (byte)0x00, // CLA, INS, P1, P2
-			(byte)0x07, (byte)0xa0, (byte)0x00, (byte)0x00, // LC
-			(byte)0x01, (byte)0x51, (byte)0x00, (byte)0x00, // DATA
-			(byte)0x00 // LE
+			0x00, 0xa4, 0x04, 0x00, // CLA, INS, P1, P2
+			0x07, 0xa0, 0x00, 0x00, // LC
+			0x01, 0x51, 0x00, 0x00, // DATA
+			0x00 // LE
 		};
 
         /// <summary>
@@ -78,28 +78,28 @@ namespace DorvoVel
         /// send it directly and ignore the status.
         /// </summary>
         private static byte[] SELECT_LASER_APPLET = new byte[] {
-			(byte)0x00, (byte)0xa4, (byte)0x04, (byte)0x00,
-			(byte)0x0c, (byte)0xa0, (byte)0x00, (byte)0x00,	// aid='A000000164' + 'LASER' + '0001'
-			(byte)0x01, (byte)0x64, (byte)0x4c, (byte)0x41,
-			(byte)0x53, (byte)0x45, (byte)0x52, (byte)0x00,
-			(byte)0x01
+			0x00, 0xa4, 0x04, 0x00,
+			0x0c, 0xa0, 0x00, 0x00,	// aid='A000000164' + 'LASER' + '0001'
+			0x01, 0x64, 0x4c, 0x41,
+			0x53, 0x45, 0x52, 0x00,
+			0x01
 		};
 
-        private static byte[] DIRECTORY = new byte[5] { (byte) 0x80, (byte) 0x30, (byte) 0x00, (byte) 0x00, (byte) 0x00 };
-        private static byte[] DIRECTORY_KO = new byte[5] { (byte) 0x80, (byte) 0x30, (byte) 0x08, (byte) 0x00, (byte) 0x00 };
+        private static byte[] DIRECTORY = new byte[5] { 0x80, 0x30, 0x00, 0x00, 0x00 };
+        private static byte[] DIRECTORY_KO = new byte[5] { 0x80, 0x30, 0x08, 0x00, 0x00 };
         /// <summary>
         /// Only this variant of the directory command is sent; its response lists the current
         /// folder's entries as TLVs without an outer wrapper.
         /// </summary>
-        private static byte[] DIRECTORY_EF = new byte[5] { (byte)0x80, (byte)0x30, (byte)0x01, (byte)0x00, (byte)0x00 };
-        private static byte[] DIRECTORY_SUB = new byte[5] { (byte) 0x80, (byte) 0x30, (byte) 0x38, (byte) 0x00, (byte) 0x00 };
+        private static byte[] DIRECTORY_EF = new byte[5] { 0x80, 0x30, 0x01, 0x00, 0x00 };
+        private static byte[] DIRECTORY_SUB = new byte[5] { 0x80, 0x30, 0x38, 0x00, 0x00 };
 
         private static byte[] PSO_SIGN = new byte[] {
-            (byte) 0x00, (byte) 0x2A, (byte) 0x9E, (byte) 0x8A, (byte) 0x26,
-            (byte) 0x80, (byte) 0x81, (byte) 0x23, (byte) 0x30, (byte) 0x21,
-            (byte) 0x30, (byte) 0x09, (byte) 0x06, (byte) 0x05, (byte) 0x2b,
-            (byte) 0x0E, (byte) 0x03, (byte) 0x02, (byte) 0x1a, (byte) 0x05,
-            (byte) 0x00, (byte) 0x04, (byte) 0x14
+            0x00, 0x2A, 0x9E, 0x8A, 0x26,
+            0x80, 0x81, 0x23, 0x30, 0x21,
+            0x30, 0x09, 0x06, 0x05, 0x2b,
+            0x0E, 0x03, 0x02, 0x1a, 0x05,
+            0x00, 0x04, 0x14
         };
 
         /// <summary>
@@ -108,14 +108,14 @@ namespace DorvoVel
         /// 28-byte APDU.
         /// </summary>
         private static byte[] PSO_SIGN_SHA1 = new byte[] {
-            (byte) 0x00, (byte) 0x2A, (byte) 0x9E,	// CLA, INS, P1
-            (byte) 0x0A, (byte) 0x00,				// P2				
-            (byte) 0x80, (byte) 0x81, (byte) 0x00	// Data Field
+            0x00, 0x2A, 0x9E,	// CLA, INS, P1
+            0x0A, 0x00,				// P2				
+            0x80, 0x81, 0x00	// Data Field
         };
 
         private static byte[] PSO_VERIFY = new byte[] {
-            (byte) 0x00, (byte) 0x2A, (byte) 0x00, (byte) 0x0A, (byte) 0x00, (byte) 0x62,
-            (byte) 0x81, (byte) 0x00, (byte) 0x9E, (byte) 0x81, (byte) 0x00
+            0x00, 0x2A, 0x00, 0x0A, 0x00, 0x62,
+            0x81, 0x00, 0x9E, 0x81, 0x00
         };
 
 
@@ -125,40 +125,40 @@ namespace DorvoVel
         /// their command ends with an extra zero byte.
         /// </summary>
         private static byte[] SELECT_FILE = new byte[] {
-            (byte) 0x80, (byte) 0xA4,
-            (byte) 0x00, (byte) 0x0C, (byte) 0x02, (byte) 0x00, (byte) 0x00
+            0x80, 0xA4,
+            0x00, 0x0C, 0x02, 0x00, 0x00
         };
 
         private static byte[] SELECT_PARENT = new byte[] {
-            (byte) 0x80, (byte) 0xA4,
-            (byte) 0x03, (byte) 0x00, (byte) 0x00
+            0x80, 0xA4,
+            0x03, 0x00, 0x00
         };
 
-        private static byte[] SELECT_MF = new byte[5] { (byte) 0x80, (byte) 0xA4, (byte) 0x00, (byte) 0x00, (byte) 0x00 };
+        private static byte[] SELECT_MF = new byte[5] { 0x80, 0xA4, 0x00, 0x00, 0x00 };
 
         /// <summary>
         /// Byte 4 is replaced by the PIN length, and the PIN bytes are appended after it.
         /// </summary>
-        private static byte[] VERIFY = new byte[5] { (byte) 0x00, (byte) 0x20, (byte) 0x00, (byte) 0x00, (byte) 0x00 };
+        private static byte[] VERIFY = new byte[5] { 0x00, 0x20, 0x00, 0x00, 0x00 };
         /// <summary>
         /// getCertificate rewrites bytes 2 and 3 with the read offset after each chunk, so
         /// consecutive reads walk through the file.
         /// </summary>
-        private static byte[] READ_FILE = new byte[5] { (byte) 0x00, (byte) 0xb0, (byte) 0x00, (byte) 0x00, (byte) 0x00 };
-        private static byte[] GET_RESPONSE = new byte[5] { (byte) 0x00, (byte) 0xc0, (byte) 0x00, (byte) 0x00, (byte) 0x00 };
+        private static byte[] READ_FILE = new byte[5] { 0x00, 0xb0, 0x00, 0x00, 0x00 };
+        private static byte[] GET_RESPONSE = new byte[5] { 0x00, 0xc0, 0x00, 0x00, 0x00 };
         private static byte[] ASK_INFO = new byte[] {
-            (byte) 0x80, (byte) 0xCA, (byte) 0x9F,
-            (byte) 0x7F, (byte) 0x00
+            0x80, 0xCA, 0x9F,
+            0x7F, 0x00
         };
         private static byte[] GET_INFO = new byte[] {
-            (byte) 0x80, (byte) 0xCA, (byte) 0x9F,
-            (byte) 0x7F, (byte) 0x2D
+            0x80, 0xCA, 0x9F,
+            0x7F, 0x2D
         };
         private static byte[] SHA1_OID = new byte[] {
-		(byte) 0x30, (byte) 0x21, (byte) 0x30, (byte) 0x09,
-		(byte) 0x06, (byte) 0x05, (byte) 0x2b, (byte) 0x0e,
-		(byte) 0x03, (byte) 0x02, (byte) 0x1a, (byte) 0x05,
-		(byte) 0x00, (byte) 0x04, (byte) 0x14
+		0x30, 0x21, 0x30, 0x09,
+		0x06, 0x05, 0x2b, 0x0e,
+		0x03, 0x02, 0x1a, 0x05,
+		0x00, 0x04, 0x14
 	};
 
 
@@ -183,23 +183,23 @@ namespace DorvoVel
         static int DIVER_VISA2 = 0x01;
         static int DIVER_EMV = 0x02;
 
-        static byte CLA_GP = (byte)0x80;
-        static byte CLA_MAC = (byte)0x84;
+        static byte CLA_GP = 0x80;
+        static byte CLA_MAC = 0x84;
 
-        static byte INIT_UPDATE = (byte)0x50;
-        static byte EXT_AUTH = (byte)0x82;
-        static byte GET_DATA = (byte)0xCA;
-        static byte INSTALL = (byte)0xE6;
-        static byte LOAD = (byte)0xE8;
-        static byte DELETE = (byte)0xE4;
-        static byte GET_STATUS = (byte)0xF2;
+        static byte INIT_UPDATE = 0x50;
+        static byte EXT_AUTH = 0x82;
+        static byte GET_DATA = 0xCA;
+        static byte INSTALL = 0xE6;
+        static byte LOAD = 0xE8;
+        static byte DELETE = 0xE4;
+        static byte GET_STATUS = 0xF2;
 
         /// <summary>
         /// Tag of the key-object attribute entry in a SELECT response. The entry's byte at
         /// KO_ATTRIBUTE_AUTHKEYATTRS packs the remaining tries in its high nibble and the maximum
         /// in its low nibble, so 0x3A means 3 left out of 10.
         /// </summary>
-        static byte KO_ATTRIBUTES_TAG = (byte)0x85;
+        static byte KO_ATTRIBUTES_TAG = 0x85;
 
         static int KO_ATTRIBUTE_CLASS = 0;
         static int KO_ATTRIBUTE_USAGE = 1;
@@ -234,7 +234,7 @@ namespace DorvoVel
         {
 
             Response res = null;
-            String[] str = null;
+            String[] nombres = null;
             int numCerts = 0;
 
             try
@@ -258,8 +258,9 @@ namespace DorvoVel
                     res = Card.sendAPDU(select);
 
                     res = Card.sendAPDU(DIRECTORY_EF);
-                    // 0x90 0x00 is the ISO 7816 success status; any other status leaves str null.
-                    if (res.SW1.Equals((byte)(0x90 & 0xff)) && res.SW2.Equals((byte)0x00))
+                    // 0x90 0x00 is the ISO 7816 success status; any other status leaves nombres
+                    // null.
+                    if (res.SW1.Equals((byte)0x90) && res.SW2.Equals((byte)0x00))
                     {
                         byte[] id = new byte[2];
 
@@ -268,7 +269,7 @@ namespace DorvoVel
                         // 30-byte listing becomes a 32-byte array starting 0xfa, 0x1e.
                         byte[] data = new byte[res.GetData().Length + 2];
                         Array.Copy(res.GetData(), 0, data, 2, data.Length - 2);
-                        data[0] = (byte)0xfa;
+                        data[0] = 0xfa;
                         data[1] = (byte)(data.Length - 2);
 
                         TLV tlv = new TLV(data);
@@ -283,8 +284,8 @@ namespace DorvoVel
                                 id[1] = tlvs[i].getValueAt(1);
                                 // Only entries tagged 0xd2 whose identifier starts with 0x84 are
                                 // read as certificates.
-                                if ((id[0] == (byte)(0x84 & 0xff))
-                                    && tlvs[i].getTag() == (byte)(0xd2 & 0xff))
+                                if ((id[0] == 0x84)
+                                    && tlvs[i].getTag() == 0xd2)
                                 {
                                     // getCertificate runs inside this session and returns null
                                     // when the bytes don't parse; that null is stored and counted
@@ -295,10 +296,10 @@ namespace DorvoVel
                         }
                         // Names come from the certificates just read; numCerts restarts at 0 on
                         // each call, so earlier slots are overwritten.
-                        str = new string[numCerts];
+                        nombres = new string[numCerts];
                         for (int i = 0; i < numCerts; i++)
                         {
-                            str[i] = certificados[i].SubjectName.Name;
+                            nombres[i] = certificados[i].SubjectName.Name;
                         }
                     }
                 }
@@ -312,7 +313,7 @@ namespace DorvoVel
 
             Card.closeSession();
 
-            return str;
+            return nombres;
 
         }
 
@@ -367,7 +368,7 @@ namespace DorvoVel
                 Array.Copy(SELECT_FILE, 0, select, 0, SELECT_FILE.Length);
                 select[5] = PIN_FILE[0];
                 select[6] = PIN_FILE[1];
-                select[7] = (byte)0;
+                select[7] = 0;
                 res = Card.sendAPDU(select);
 
                 // Get FCI from TLV
@@ -382,10 +383,10 @@ namespace DorvoVel
                         {
                             // Get Retry Counters and check
                             byte[] value = tlvs[i].getValue();
-                            // Same nibble split as getRetriesCountersFromFCI, here with the byte
-                            // masked to 0..255; 0x3A gives 3 tries left and a maximum of 10.
-                            pinRetryCounter = (((int)(value[KO_ATTRIBUTE_AUTHKEYATTRS] & 0xff)) >> 4);
-                            pinMaxRetryCounter = ((int)(value[KO_ATTRIBUTE_AUTHKEYATTRS] & 0xff)) & 0x0f;
+                            // Same nibble split as getRetriesCountersFromFCI: 0x3A gives 3 tries left
+                            // and a maximum of 10.
+                            pinRetryCounter = value[KO_ATTRIBUTE_AUTHKEYATTRS] >> 4;
+                            pinMaxRetryCounter = value[KO_ATTRIBUTE_AUTHKEYATTRS] & 0x0f;
                         }
                     }
                 }
@@ -401,7 +402,7 @@ namespace DorvoVel
 
                 res = Card.sendAPDU(dataPIN);
 
-                if (res.SW1.Equals((byte)(0x90 & 0xff)) && res.SW2.Equals((byte)0x00))
+                if (res.SW1.Equals((byte)0x90) && res.SW2.Equals((byte)0x00))
                 {
                     logged = true;
                     // A successful verify resets the remaining tries to the maximum read from the
@@ -409,12 +410,12 @@ namespace DorvoVel
                     pinRetryCounter = pinMaxRetryCounter;
 
                 }
-                else if (res.SW1.Equals((byte)(0x63 & 0xff)))
+                else if (res.SW1.Equals((byte)0x63))
                 {
                     logged = false;
                     // With SW1 0x63 the low nibble of SW2 is taken as the tries left, so 0x63 0xC2
                     // gives 2.
-                    pinRetryCounter = res.SW2 & 0xFF &0x0F;
+                    pinRetryCounter = res.SW2 & 0x0F;
 
                 }
                 else
@@ -515,7 +516,7 @@ namespace DorvoVel
 
                     // Only a 0x90 0x00 verify leads to signing; this method does not update the
                     // retry counters on failure.
-                    if (res.SW1.Equals((byte)(0x90 & 0xff)) && res.SW2.Equals((byte)0x00))
+                    if (res.SW1.Equals((byte)0x90) && res.SW2.Equals((byte)0x00))
                     {
                         // The path is selected again from the master file: the ASEPKCS folder, the
                         // private folder, then file 0x0041. None of these statuses are checked.
@@ -532,8 +533,8 @@ namespace DorvoVel
                         res = Card.sendAPDU(select_file);
 
 
-                        select_file[select_file.Length - 2] = (byte)0x00;
-                        select_file[select_file.Length - 1] = (byte)0x41;
+                        select_file[select_file.Length - 2] = 0x00;
+                        select_file[select_file.Length - 1] = 0x41;
                         res = Card.sendAPDU(select_file);
 
 
@@ -549,7 +550,7 @@ namespace DorvoVel
 
                         res = Card.sendAPDU(sign_apdu);
 
-                        if (res.SW1.Equals((byte)(0x90 & 0xff)) && res.SW2.Equals((byte)0x00))
+                        if (res.SW1.Equals((byte)0x90) && res.SW2.Equals((byte)0x00))
                             signedData = res.GetData();
                     }
 
@@ -628,7 +629,7 @@ namespace DorvoVel
                 {
                     for (int i = 0; i < resTlv.getNumberOfInnerTLVs(); i++)
                     {
-                        if (resTlv.getInnerTLVs()[i].getTag() == (byte)(0x80 & 0xff))
+                        if (resTlv.getInnerTLVs()[i].getTag() == 0x80)
                         {
                             byte[] value = resTlv.getInnerTLVs()[i].getValue();
                             // The value bytes of the tag 0x80 entry become the file size through
@@ -672,9 +673,9 @@ namespace DorvoVel
 
 
                     index++;
-                    b1 = (byte)(certBytes[index] & 0xff);
-                    b2 = (byte)(certBytes[index + 1] & 0xff);
-                    b3 = (byte)(certBytes[index + 2] & 0xff);
+                    b1 = certBytes[index];
+                    b2 = certBytes[index + 1];
+                    b3 = certBytes[index + 2];
 
                 } while ((b1 != 0x00 || b2 != 0x11 || b3 != 0x00) && (index + 10 < certSize));
                 
@@ -684,14 +685,14 @@ namespace DorvoVel
                 certLenBytes[1] = certBytes[index + 4];
 
                 int certLen = Util.byteArrayToInt(certLenBytes);
-                byte[] cert2 = new byte[certLen];
-                System.Array.Copy(certBytes, index + 5, cert2, 0, certLen);
+                byte[] derBytes = new byte[certLen];
+                System.Array.Copy(certBytes, index + 5, derBytes, 0, certLen);
 
                 try
                 {
                     // X509Certificate2 throws on bytes it cannot parse; the catch logs the error
                     // and cert stays null.
-                    cert = new X509Certificate2(cert2);
+                    cert = new X509Certificate2(derBytes);
                 }
                 catch (Exception e)
                 {
@@ -727,13 +728,13 @@ namespace DorvoVel
             res = Card.sendAPDU(SELECT_LASER_APPLET);
             Console.Out.WriteLine("SELECT_LASER_APPLET Response APDU: " + res.ToString());
 
-            if (res.SW1.Equals((byte)(0x90 & 0xff)) && res.SW2.Equals((byte)0x00))
+            if (res.SW1.Equals((byte)0x90) && res.SW2.Equals((byte)0x00))
             {
                 return true;
             }
             else
             {
-                if (res.SW1.Equals((byte)(0x6a & 0xff)) && res.SW2.Equals((byte)(0x82 & 0xff)))
+                if (res.SW1.Equals((byte)0x6a) && res.SW2.Equals((byte)0x82))
                 {
                     throw new Exception("Application not found");
                 }
@@ -767,7 +768,7 @@ namespace DorvoVel
                 Array.Copy(SELECT_FILE, 0, select, 0, SELECT_FILE.Length);
                 select[5] = PIN_FILE[0];
                 select[6] = PIN_FILE[1];
-                select[7] = (byte)0;
+                select[7] = 0;
                 res = Card.sendAPDU(select);
 
 
@@ -817,7 +818,7 @@ namespace DorvoVel
                         byte[] value = tlvs[i].getValue();
                         // C# byte is unsigned, so the shift yields 0..15; 0x5A gives 5 tries left
                         // and a maximum of 10.
-                        retryCounter = (((int)value[KO_ATTRIBUTE_AUTHKEYATTRS]) >> 4);
+                        retryCounter = value[KO_ATTRIBUTE_AUTHKEYATTRS] >> 4;
                         maxRetryCounter = value[KO_ATTRIBUTE_AUTHKEYATTRS] & 0x0f;
 
                     }

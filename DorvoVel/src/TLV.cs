@@ -271,7 +271,7 @@ namespace DorvoVel
                 Int32 f_total_length = 2 + f_length;
                 byte f_l1 = (byte)(f_length & 0xFF);
                 f_data = new byte[f_total_length];
-                f_data[0] = (byte)(f_tag);
+                f_data[0] = f_tag;
                 f_data[1] = f_l1;
                 Array.Copy(value_, 0, f_data, 2, length_);
             }
@@ -280,7 +280,7 @@ namespace DorvoVel
                 short f_l0 = 0x81;
                 byte f_l1 = (byte)(f_length & 0xFF);
                 f_data = new byte[f_total_length];
-                f_data[0] = (byte)(f_tag);
+                f_data[0] = f_tag;
                 f_data[1] = (byte)(f_l0 & 0xFF);
                 f_data[2] = f_l1;
                 Array.Copy(value_, 0, f_data, 3, length_);
@@ -291,7 +291,7 @@ namespace DorvoVel
                 byte f_l1 = (byte)((f_length & 0xFF00) >> 8);
                 byte f_l2 = (byte)(f_length & 0xFF);
                 f_data = new byte[f_total_length];
-                f_data[0] = (byte)f_tag;
+                f_data[0] = f_tag;
                 f_data[1] = (byte)(f_l0 & 0xFF);
                 f_data[2] = f_l1;
                 f_data[3] = f_l2;
@@ -308,57 +308,55 @@ namespace DorvoVel
         /// before its children.
         /// </summary>
         public void analyzeTLV() {
-            TLV tlv = this;
+            indent++;
 
-            indentF++;
-
-            Int32 aa = 0;
+            Int32 tab = 0;
             Int32 i = 0;
 
-            for (aa = 0;aa < indentF;aa++) 
+            for (tab = 0;tab < indent;tab++) 
                 Console.Out.Write("\t");
-            Console.Out.WriteLine("TLV tag is " + tlv.getTag() + "\n");
+            Console.Out.WriteLine("TLV tag is " + getTag() + "\n");
 
-            for (aa = 0; aa < indentF; aa++)
+            for (tab = 0; tab < indent; tab++)
                 Console.Out.Write("\t");
-            Console.Out.WriteLine("TLV length is " + tlv.getLength()+"\n");
+            Console.Out.WriteLine("TLV length is " + getLength()+"\n");
 
 
-            byte[] value = tlv.getValue();
+            byte[] value = getValue();
 
-            for (aa = 0; aa < indentF; aa++)
+            for (tab = 0; tab < indent; tab++)
                 Console.Out.Write("\t");
             Console.Out.WriteLine("TLV value = { ");
 
-            for (i = 0; i < tlv.getLength() - 1; i++)
+            for (i = 0; i < getLength() - 1; i++)
                 Console.Out.WriteLine(value[i] & 0xFF);
-            Console.Out.WriteLine((tlv.getLength() > 0 ? value[tlv.getLength() - 1].ToString() : "") + "}\n\n");
+            Console.Out.WriteLine((getLength() > 0 ? value[getLength() - 1].ToString() : "") + "}\n\n");
 
-            for (aa = 0; aa < indentF; aa++)
+            for (tab = 0; tab < indent; tab++)
                 Console.Out.Write("\t");
-            string str_has_inner_TLVs = (tlv.hasInnerTLVs()) ? "true" : "false";
+            string str_has_inner_TLVs = (hasInnerTLVs()) ? "true" : "false";
             Console.Out.WriteLine("has Inner TLVs? \n\n" + str_has_inner_TLVs);
 
 
-            Int32 nums = tlv.getNumberOfInnerTLVs();
+            Int32 numberOfInnerTLVs = getNumberOfInnerTLVs();
 
-            for (aa = 0; aa < indentF; aa++)
+            for (tab = 0; tab < indent; tab++)
                 Console.Out.Write("\t");
-            Console.Out.WriteLine("numberOfInnerTLVs = " + nums + "\n\n");
+            Console.Out.WriteLine("numberOfInnerTLVs = " + numberOfInnerTLVs + "\n\n");
 
-            TLV[] ttlvs = tlv.getInnerTLVs();
+            TLV[] innerTLVs = getInnerTLVs();
 
-            // nums equals the array length because decodeMany sets both together; for a primitive
-            // element it is 0, so the null array is never indexed.
-            for (i = 0; i < nums; i++) {
-                for (aa = 0; aa < indentF; aa++)
+            // numberOfInnerTLVs equals the array length because decodeMany sets both together; for a
+            // primitive element it is 0, so the null array is never indexed.
+            for (i = 0; i < numberOfInnerTLVs; i++) {
+                for (tab = 0; tab < indent; tab++)
                     Console.Out.Write("\t");
                 Console.Out.WriteLine("Analysis of InnerTLVs[" + i + "]:\n");
                 
-                ttlvs[i].analyzeTLV();
+                innerTLVs[i].analyzeTLV();
             }
 
-            indentF--;
+            indent--;
 
         }
         
@@ -366,7 +364,7 @@ namespace DorvoVel
         /// Nesting depth of the analyzeTLV call in progress: each call adds one tab more than its
         /// parent.
         /// </summary>
-        private static Int32 indentF = 0;
+        private static Int32 indent = 0;
         private byte tag_;
         private short length_;
         private byte[] value_;

@@ -115,7 +115,7 @@ namespace DorvoVel
 
         #region simple TLV
 
-        private static byte NORMAL_TAG = (byte)0x81; // 129
+        private static byte NORMAL_TAG = 0x81; // 129
 
         // returns Payload
         public static byte[] getSimpleTLVData(byte[] TLV)
