@@ -667,7 +667,7 @@ namespace AdministradorDeBRIVIVIA
         }
         #endregion
 
-        public static Boolean espacioInico(String value)
+        public static Boolean espacioInicio(String value)
         {
             if (value !=null && value.Length!=0)
             {
@@ -1753,7 +1753,6 @@ namespace AdministradorDeBRIVIVIA
                 try {
                     if (this.publicCertificateMenuStrip.Tag != null && this.slot.SlotInfo.IsTokenPresent) {
                         X509PublicKeyCertificate cer    = this.publicCertificateMenuStrip.Tag as X509PublicKeyCertificate;
-                                                 UTF8Encoding.UTF8.GetString (cer.Id.Value, 0, cer.Id.Value.Length);
 
                         PKCS11Attribute [] attrTemplate = new PKCS11Attribute [] {
                             new ObjectClassAttribute (CKO.CKO_PRIVATE_KEY),
@@ -1801,7 +1800,7 @@ namespace AdministradorDeBRIVIVIA
                 if (foundObj.Length > 0)
                 {
                     X509PublicKeyCertificate cer;
-                    Boolean pemk11certFound;
+                    Boolean pkcs11certFound;
                     X509Certificate2 cert2;
                     X509Certificate2 cert3;
 
@@ -1816,12 +1815,12 @@ namespace AdministradorDeBRIVIVIA
 
                             if (this.certificatesPKCS11.Count > 0)
                             {
-                                pemk11certFound = false;
-                                foreach (X509PublicKeyCertificate pemk11cert in this.certificatesPKCS11)
-                                    if (this.areX509PublicKeyCertificateEquals(cer, pemk11cert) == true)
-                                        pemk11certFound = true;
+                                pkcs11certFound = false;
+                                foreach (X509PublicKeyCertificate pkcs11cert in this.certificatesPKCS11)
+                                    if (this.areX509PublicKeyCertificateEquals(cer, pkcs11cert) == true)
+                                        pkcs11certFound = true;
 
-                                if (!pemk11certFound)
+                                if (!pkcs11certFound)
                                 {
                                     this.certificatesPKCS11.Add(cer);
                                     cert2 = X509PublicKeyCertificateToX509Certificate2(cer);
@@ -2067,7 +2066,7 @@ namespace AdministradorDeBRIVIVIA
                                 this.loggedInAsUser = true;
                                 this.numberOfUserPINRetries = BRIVIVIAManagerLiteGUI.MAX_USER_RETRIES;
                                 string mensajeEscondido = "";
-                                if (BRIVIVIAManagerLiteGUI.espacioInico(PinActual))
+                                if (BRIVIVIAManagerLiteGUI.espacioInicio(PinActual))
                                 {//Si la pin tiene un espacio al principio.
                                     if (BRIVIVIAManagerLiteGUI.espacioFinal(PinActual))
                                     {//Si la pin tiene un espacio al final tambien.

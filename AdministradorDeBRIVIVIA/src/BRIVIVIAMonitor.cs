@@ -114,10 +114,9 @@ namespace AdministradorDeBRIVIVIA
 
         private void StartMonitor()
         {
-            // Holds the list count recorded at the last size change, not a token count, so a first
-            // pass with a non-empty list enters the growth branch unless the start already reported
-            // the card.
-            int iTokensPresent = 0;
+            // Holds the list count recorded at the last size change, so a first pass with a non-empty
+            // list enters the growth branch unless the start already reported the card.
+            int checkedSlotCount = 0;
             Token p_token = null;
             Slot p_slot = null;
             monitoring = true;
@@ -130,7 +129,7 @@ namespace AdministradorDeBRIVIVIA
                 CardInserted?.Invoke(this, new CardStatusEventArgs( CheckedSlotList[ CheckedSlotList.Count - 1 ] ));
                 p_slot = CheckedSlotList[ CheckedSlotList.Count - 1 ];
                 p_token = p_slot.Token;
-                iTokensPresent = CheckedSlotList.Count;
+                checkedSlotCount = CheckedSlotList.Count;
             }
             while( Monitoring && monitorthread == Thread.CurrentThread )
             {
@@ -140,7 +139,7 @@ namespace AdministradorDeBRIVIVIA
                     // The list shrank: if the remembered slot left it, CardRemoved fires with its
                     // token. Example: the count was 2, the caller removes that slot, 1 < 2, so
                     // removal fires and both remembered values are cleared.
-                    if( CheckedSlotList != null && CheckedSlotList.Count < iTokensPresent )
+                    if( CheckedSlotList != null && CheckedSlotList.Count < checkedSlotCount )
                     {
 
                         Slot aslot = null;
@@ -159,12 +158,12 @@ namespace AdministradorDeBRIVIVIA
                             p_slot = null;
                         }
 
-                        iTokensPresent = CheckedSlotList.Count;
+                        checkedSlotCount = CheckedSlotList.Count;
                     }
 
                     // The list grew: the last slot in list order that holds a card becomes
                     // current, after CardRemoved for any other remembered slot.
-                    if( CheckedSlotList != null && CheckedSlotList.Count > iTokensPresent )
+                    if( CheckedSlotList != null && CheckedSlotList.Count > checkedSlotCount )
                     {
                         Slot s_Slot = null;
                         foreach( Slot s in CheckedSlotList.ToArray() )
@@ -187,7 +186,7 @@ namespace AdministradorDeBRIVIVIA
 
                         }
 
-                        iTokensPresent = CheckedSlotList.Count;
+                        checkedSlotCount = CheckedSlotList.Count;
                     }
 
                     // Event slot ids that match no slot in the list are ignored.
@@ -225,11 +224,10 @@ namespace AdministradorDeBRIVIVIA
                         }
                     }
                 }
-                catch( TokenException ex )
+                catch( TokenException )
                 {
                     // A TokenException ends only the current pass; other exception types are not
                     // caught here.
-                    var errorCode = ex.ErrorCode;
                 }
             }
             if( monitorthread == Thread.CurrentThread )

@@ -487,14 +487,12 @@ namespace AdministradorDeBRIVIVIA
         /// </summary>
         private bool validateBothNewPINsAreEqual()
         {
-            bool isEqual = (textBoxNewPIN.Text == textBoxConfirmNewPIN.Text);
-            return isEqual;
+            return (textBoxNewPIN.Text == textBoxConfirmNewPIN.Text);
         }
 
         private bool validateNewPINDiffersFromOldPIN()
         {
-            bool isDiffer = (textBoxNewPIN.Text != textBoxOldPIN.Text);
-            return isDiffer;
+            return (textBoxNewPIN.Text != textBoxOldPIN.Text);
         }
 
         /// <summary>

@@ -171,12 +171,12 @@ namespace AdministradorDeBRIVIVIA
                 } while (AdministradorRunningState != DialogResult.OK);
 
 
-                string RedSuaveCSPFilename = "aseCardCryptoCSP.dll";
+                string CSPFilename = "aseCardCryptoCSP.dll";
                 try
                 {
                     // /s keeps regsvr32 from showing its own dialogs; the quoted file name carries
                     // no directory.
-                    string registerCSPArguments = "/s \"" + RedSuaveCSPFilename + "\"";
+                    string registerCSPArguments = "/s \"" + CSPFilename + "\"";
                     System.Diagnostics.Process registerProcess = new System.Diagnostics.Process();
 
                     registerProcess.StartInfo.FileName = "regsvr32.exe";
@@ -199,7 +199,7 @@ namespace AdministradorDeBRIVIVIA
                 catch (System.Exception registerException)
                 {
                     MessageBox.Show(
-                        "Ocurrió una excepción al intentar registrar el servidor criptográfico \"" + RedSuaveCSPFilename + "\" con \"regsrv32.exe\".\n\n" +
+                        "Ocurrió una excepción al intentar registrar el servidor criptográfico \"" + CSPFilename + "\" con \"regsrv32.exe\".\n\n" +
                         "Exception Message: " + registerException.Message,
                         "Error",
                         MessageBoxButtons.OK,
@@ -325,12 +325,12 @@ namespace AdministradorDeBRIVIVIA
 
                 // Same DLL name as registered in MyInstaller_Committed, so the registration and
                 // removal calls match.
-                string RedSuaveCSPFilename = "aseCardCryptoCSP.dll";
+                string CSPFilename = "aseCardCryptoCSP.dll";
                 try
                 {
                     // /u makes regsvr32 unregister the DLL instead of registering it; /s again
                     // suppresses its dialogs.
-                    string registerCSPArguments = "/s /u \"" + RedSuaveCSPFilename + "\"";
+                    string registerCSPArguments = "/s /u \"" + CSPFilename + "\"";
                     System.Diagnostics.Process registerProcess = new System.Diagnostics.Process();
 
                     registerProcess.StartInfo.FileName = "regsvr32.exe";
@@ -347,7 +347,7 @@ namespace AdministradorDeBRIVIVIA
                 catch (System.Exception registerException)
                 {
                     MessageBox.Show(
-                        "Ocurrió una excepción al intentar quitar del registro al servidor criptográfico \"" + RedSuaveCSPFilename + "\" con \"regsrv32.exe\".\n\n" +
+                        "Ocurrió una excepción al intentar quitar del registro al servidor criptográfico \"" + CSPFilename + "\" con \"regsrv32.exe\".\n\n" +
                         "Exception Message: " + registerException.Message,
                         "Error",
                         MessageBoxButtons.OK,

@@ -45,7 +45,7 @@ namespace AdministradorDeBRIVIVIA
                 case UserType.CKU_USER:
                     Text = "Ingrese PIN o Huella Digital";
                     labelPIN.Text = "PIN:";
-                    break; ;
+                    break;
                 case UserType.CKU_SO:
                     Text = "Ingrese PIN de Administrador";
                     labelPIN.Text = "Pin de Administrador:";
@@ -141,7 +141,7 @@ namespace AdministradorDeBRIVIVIA
             }
             catch (TokenException ex)
             {
-                if ((CKR)ex.ErrorCode == CKR.CKR_USER_ALREADY_LOGGED_IN)
+                if (ex.ErrorCode == CKR.CKR_USER_ALREADY_LOGGED_IN)
                 {
                     this.DialogResult = DialogResult.OK;
                     MessageBox.Show("El usuario ya inició sesión en la tarjeta.",
@@ -149,7 +149,7 @@ namespace AdministradorDeBRIVIVIA
                         MessageBoxIcon.Information);
                     Close();
                 }
-                if ((CKR)ex.ErrorCode == CKR.CKR_PIN_INCORRECT)
+                if (ex.ErrorCode == CKR.CKR_PIN_INCORRECT)
                 {
                     MessageBox.Show("El PIN ingresado no es el correcto.",
                         "Administrador de BRIVIVIA - Error", MessageBoxButtons.OK,
@@ -196,7 +196,7 @@ namespace AdministradorDeBRIVIVIA
             }
             catch (TokenException ex)
             {
-                if ((CKR)ex.ErrorCode == CKR.CKR_USER_ALREADY_LOGGED_IN)
+                if (ex.ErrorCode == CKR.CKR_USER_ALREADY_LOGGED_IN)
                 {
                     this.DialogResult = DialogResult.OK;
                     MessageBox.Show("El usuario ya inició sesión en la tarjeta.",
@@ -204,7 +204,7 @@ namespace AdministradorDeBRIVIVIA
                         MessageBoxIcon.Information);
                     Close();
                 }
-                if ((CKR)ex.ErrorCode == CKR.CKR_PIN_INCORRECT
+                if (ex.ErrorCode == CKR.CKR_PIN_INCORRECT
                      && numberOfRetries != null && numberOfRetries > 0)
                 {
                     MessageBox.Show("La huella ingresada no es válida.",
@@ -241,8 +241,7 @@ namespace AdministradorDeBRIVIVIA
          */
         private bool validatePINLength()
         {
-            bool validate = (textBoxPIN.Text.Length >= 4 && textBoxPIN.Text.Length <= 16);
-            return validate;
+            return (textBoxPIN.Text.Length >= 4 && textBoxPIN.Text.Length <= 16);
         }
 
         public int? NumberOfRetries
@@ -293,7 +292,7 @@ namespace AdministradorDeBRIVIVIA
                 foreach (PKCS11Object po in foundObjects)
                 {
                     Data data = po as Data;
-                    if (((object)data.Label).ToString() == "PIN habitante" && data.Token.Value == true &&
+                    if (data.Label.ToString() == "PIN habitante" && data.Token.Value == true &&
                         data.Private.Value == true)
                     {
                         lastPIN = data;

@@ -349,7 +349,7 @@ namespace AdministradorDeBRIVIVIA
             this.ShowInTaskbar = false;
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "RSAPrivateKeyGUI";
-            this.Load += new System.EventHandler(this.MechanismInfoGUI_Load);
+            this.Load += new System.EventHandler(this.RSAPrivateKeyInfoGUI_Load);
             this.groupBoxPrivateKeyFeatures.ResumeLayout(false);
             this.groupBoxPrivateKeyFeatures.PerformLayout();
             this.ResumeLayout(false);

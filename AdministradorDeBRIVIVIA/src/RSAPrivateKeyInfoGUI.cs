@@ -51,7 +51,7 @@ namespace AdministradorDeBRIVIVIA
         /// The designer subscribes this handler by its current name, so renaming it requires the
         /// same change in InitializeComponent.
         /// </summary>
-        private void MechanismInfoGUI_Load(object sender, EventArgs e)
+        private void RSAPrivateKeyInfoGUI_Load(object sender, EventArgs e)
         {
             toolTipRSAPrivateKeyInfoDoc = new ToolTip();
             // The three delays are in milliseconds. ShowAlways lets tips appear even when the form

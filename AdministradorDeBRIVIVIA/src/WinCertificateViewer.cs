@@ -102,10 +102,10 @@ namespace AdministradorDeBRIVIVIA
             viewInfo.nStartPage = 0;
             // This receives whether the user changed certificate properties; the value is not read
             // afterwards.
-            bool ok = false;
+            bool propertiesChanged = false;
 
             // Llamada del Win32
-            if (!CryptUIDlgViewCertificate(ref viewInfo, ref ok))
+            if (!CryptUIDlgViewCertificate(ref viewInfo, ref propertiesChanged))
             {
                 Marshal.GetLastWin32Error();
             }

@@ -443,7 +443,7 @@ namespace AdministradorDeBRIVIVIA.Tests
             RSAPrivateKey key = Find<RSAPrivateKey>(session, new ObjectClassAttribute(CKO.CKO_PRIVATE_KEY)).First();
             using (RSAPrivateKeyInfoGUI window = new RSAPrivateKeyInfoGUI(key))
             {
-                Priv.Click(window, "MechanismInfoGUI_Load");
+                Priv.Click(window, "RSAPrivateKeyInfoGUI_Load");
                 Assert.Equal("65537", Priv.Get<TextBox>(window, "textBoxPublicExponent").Text);
                 Assert.Equal(BitConverter.ToString(key.Modulus.Value), Priv.Get<TextBox>(window, "textBoxModulus").Text);
                 Assert.True(Priv.Get<CheckBox>(window, "checkBoxSign").Checked);
