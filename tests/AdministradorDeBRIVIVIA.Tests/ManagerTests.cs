@@ -93,6 +93,8 @@ namespace AdministradorDeBRIVIVIA.Tests
                 Priv.Set(gui, "cryptoki", fx.Module);
                 Priv.Set(gui, "briviviaMonitor", cards);
                 Priv.Set(gui, "readerMonitor", readers);
+                // As when the window has been shown: reader events reach it on its own thread.
+                IntPtr tabsHandle = Priv.Get<TabControl>(gui, "tabControlPestañas").Handle;
                 // Answered from the dialog's own loop once it shows.
                 EventHandler answer = null;
                 answer = (s, e) =>
@@ -109,13 +111,16 @@ namespace AdministradorDeBRIVIVIA.Tests
                 Assert.False(cards.monitoring);
                 Assert.False(readers.monitoring);
 
-                // The new monitors, stopped once they run, with their events let through to the window.
+                // The new monitors, stopped once they run. The card loop ends before the window takes the
+                // reader's event, so it has no slot list and shows no balloon from its own thread (two threads
+                // showing balloons at once can hang Mono's X11 driver); then the reader's event goes through.
                 ReaderMonitor newReaders = Priv.Get<ReaderMonitor>(gui, "readerMonitor");
                 BRIVIVIAMonitor newCards = Priv.Get<BRIVIVIAMonitor>(gui, "briviviaMonitor");
-                SpinWait.SpinUntil(() => { Application.DoEvents(); return newReaders.monitoring && newCards.monitoring; }, 5000);
+                SpinWait.SpinUntil(() => newReaders.monitoring && newCards.monitoring, 5000);
                 newReaders.Stop();
                 newCards.Stop();
-                SpinWait.SpinUntil(() => { Application.DoEvents(); return !newReaders.monitorthread.IsAlive && !newCards.monitorthread.IsAlive; }, 5000);
+                Assert.True(newCards.monitorthread.Join(5000));
+                SpinWait.SpinUntil(() => { Application.DoEvents(); return !newReaders.monitorthread.IsAlive; }, 5000);
                 Priv.Call(gui, "removeCertificatesOpenedFromStore");
                 // As Cerrar does: a tray icon left visible keeps the process from ending.
                 Priv.Get<NotifyIcon>(gui, "systemTrayNotifyIcon").Visible = false;
