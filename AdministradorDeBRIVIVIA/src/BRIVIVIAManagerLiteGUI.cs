@@ -894,8 +894,8 @@ namespace AdministradorDeBRIVIVIA
 
         private void safeUpdateGUIOnReaderInserted (List <Slot> slotListInserted)
         {
-            if (this.tabControlPestañas.InvokeRequired) {
-                this.tabControlPestañas.Invoke (new updateGUIOnReaderInsertedCallback (this.updateGUIOnReaderInserted), new Object [] {slotListInserted});
+            if (this.InvokeRequired) {
+                this.Invoke (new updateGUIOnReaderInsertedCallback (this.updateGUIOnReaderInserted), new Object [] {slotListInserted});
             } else {
                 this.updateGUIOnReaderInserted (slotListInserted);
             }
@@ -923,8 +923,8 @@ namespace AdministradorDeBRIVIVIA
 
         private void safeUpdateGUIOnReaderRemoved (List <Slot> CheckedSlotList)
         {
-            if (this.tabControlPestañas.InvokeRequired) {
-                this.tabControlPestañas.Invoke (new updateGUIOnReaderRemovedCallback (this.updateGUIOnReaderRemoved), new Object [] {CheckedSlotList});
+            if (this.InvokeRequired) {
+                this.Invoke (new updateGUIOnReaderRemovedCallback (this.updateGUIOnReaderRemoved), new Object [] {CheckedSlotList});
             }
             else {
                 this.updateGUIOnReaderRemoved (CheckedSlotList);
@@ -1036,6 +1036,10 @@ namespace AdministradorDeBRIVIVIA
         /// </summary>
         private void briviviaMonitor_CardInserted (Object sender, CardStatusEventArgs e) 
         {
+            if (this.InvokeRequired) {
+                this.Invoke (new CardInsertedEvent (this.briviviaMonitor_CardInserted), new Object [] {sender, e});
+                return;
+            }
             // Luego de insertada, muestra el mensaje "Leyendo BRIVIVIA..."
             systemTrayNotifyIcon.Icon = new Icon(global::AdministradorDeBRIVIVIA.Properties.Resources.
                     CIPElogoSysTrayRemoved
@@ -1056,8 +1060,8 @@ namespace AdministradorDeBRIVIVIA
 
         private void safeUpdateGUIOnCardInserted (Slot SlotInserted)
         {
-            if (this.tabControlPestañas.InvokeRequired) {
-                this.tabControlPestañas.Invoke (new updateGUIOnCardInsertedCallback (this.updateGUIOnCardInserted), new Object [] {SlotInserted});
+            if (this.InvokeRequired) {
+                this.Invoke (new updateGUIOnCardInsertedCallback (this.updateGUIOnCardInserted), new Object [] {SlotInserted});
             } else {
                 this.updateGUIOnCardInserted (SlotInserted);
             }
@@ -1282,8 +1286,8 @@ namespace AdministradorDeBRIVIVIA
 
         private void safeUpdateGUIOnCardRemoved (Token tokenRemoved)
         {
-            if (this.tabControlPestañas.InvokeRequired) {
-                this.tabControlPestañas.Invoke (new updateGUIOnCardRemovedCallback (this.updateGUIOnCardRemoved), new Object [] {tokenRemoved});
+            if (this.InvokeRequired) {
+                this.Invoke (new updateGUIOnCardRemovedCallback (this.updateGUIOnCardRemoved), new Object [] {tokenRemoved});
             } else {
                 this.updateGUIOnCardRemoved (tokenRemoved);
             }
