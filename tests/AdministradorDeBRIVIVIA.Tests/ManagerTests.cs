@@ -6,6 +6,7 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using pkcsharp11;
 using pkcsharp11.Objects;
@@ -59,8 +60,8 @@ namespace AdministradorDeBRIVIVIA.Tests
             Assert.Empty(MessageBoxes.Take());
         }
 
-        [Fact]
-        public void SelectDispListsSlotsAndSavesTheChoice()
+        [Fact(Timeout = 120000)]
+        public async Task SelectDispListsSlotsAndSavesTheChoice()
         {
             File.Delete(ManagerFixture.NameData);
             using (SelectDisp dialog = new SelectDisp(fx.Module))
@@ -83,48 +84,56 @@ namespace AdministradorDeBRIVIVIA.Tests
                 Assert.Equal(TokenReader, File.ReadAllText(ManagerFixture.NameData).Trim());
             }
 
-            // Herramientas > Listado de lectores: Aceptar stops the monitors of the reader chosen before.
+            // Herramientas > Listado de lectores: Aceptar stops the monitors of the reader chosen before. The window
+            // lives on a thread of its own, so that a hang of Mono's X11 driver ends in the timeout.
             string reader = TokenReader;
-            using (BRIVIVIAManagerLiteGUI gui = new BRIVIVIAManagerLiteGUI())
+            await Task.Run(() =>
             {
-                BRIVIVIAMonitor cards = new BRIVIVIAMonitor(fx.Module);
-                ReaderMonitor readers = new ReaderMonitor(fx.Module);
-                cards.monitoring = readers.monitoring = true;
-                Priv.Set(gui, "cryptoki", fx.Module);
-                Priv.Set(gui, "briviviaMonitor", cards);
-                Priv.Set(gui, "readerMonitor", readers);
-                // As when the window has been shown: reader events reach it on its own thread.
-                IntPtr tabsHandle = Priv.Get<TabControl>(gui, "tabControlPestañas").Handle;
-                // Answered from the dialog's own loop once it shows.
-                EventHandler answer = null;
-                answer = (s, e) =>
+                using (BRIVIVIAManagerLiteGUI gui = new BRIVIVIAManagerLiteGUI())
                 {
-                    SelectDisp open = Application.OpenForms.OfType<SelectDisp>().FirstOrDefault(f => f.Visible);
-                    if (open == null)
-                        return;
-                    Application.Idle -= answer;
-                    Priv.Get<ListView>(open, "listaReaders").Items.Cast<ListViewItem>().First(i => i.Text == reader).Selected = true;
-                    Priv.Get<Button>(open, "BtnAceptar").PerformClick();
-                };
-                Application.Idle += answer;
-                Priv.Click(gui, "listadoDeLectoresToolStripMenuItem_Click");
-                Assert.False(cards.monitoring);
-                Assert.False(readers.monitoring);
+                    BRIVIVIAMonitor cards = new BRIVIVIAMonitor(fx.Module);
+                    ReaderMonitor readers = new ReaderMonitor(fx.Module);
+                    cards.monitoring = readers.monitoring = true;
+                    Priv.Set(gui, "cryptoki", fx.Module);
+                    Priv.Set(gui, "briviviaMonitor", cards);
+                    Priv.Set(gui, "readerMonitor", readers);
+                    // As when the window has been shown; under Mono its tabs may still have no handle.
+                    IntPtr handle = gui.Handle;
+                    // Answered from the dialog's own loop once it shows.
+                    EventHandler answer = null;
+                    answer = (s, e) =>
+                    {
+                        SelectDisp open = Application.OpenForms.OfType<SelectDisp>().FirstOrDefault(f => f.Visible);
+                        if (open == null)
+                            return;
+                        Application.Idle -= answer;
+                        Priv.Get<ListView>(open, "listaReaders").Items.Cast<ListViewItem>().First(i => i.Text == reader).Selected = true;
+                        Priv.Get<Button>(open, "BtnAceptar").PerformClick();
+                    };
+                    Application.Idle += answer;
+                    Priv.Click(gui, "listadoDeLectoresToolStripMenuItem_Click");
+                    Assert.False(cards.monitoring);
+                    Assert.False(readers.monitoring);
 
-                // The new monitors, stopped once they run. The card loop ends before the window takes the
-                // reader's event, so it has no slot list and shows no balloon from its own thread (two threads
-                // showing balloons at once can hang Mono's X11 driver); then the reader's event goes through.
-                ReaderMonitor newReaders = Priv.Get<ReaderMonitor>(gui, "readerMonitor");
-                BRIVIVIAMonitor newCards = Priv.Get<BRIVIVIAMonitor>(gui, "briviviaMonitor");
-                SpinWait.SpinUntil(() => newReaders.monitoring && newCards.monitoring, 5000);
-                newReaders.Stop();
-                newCards.Stop();
-                Assert.True(newCards.monitorthread.Join(5000));
-                SpinWait.SpinUntil(() => { Application.DoEvents(); return !newReaders.monitorthread.IsAlive; }, 5000);
-                Priv.Call(gui, "removeCertificatesOpenedFromStore");
-                // As Cerrar does: a tray icon left visible keeps the process from ending.
-                Priv.Get<NotifyIcon>(gui, "systemTrayNotifyIcon").Visible = false;
-            }
+                    // The new monitors run as a user meets them: the reader's event hands the card monitor the
+                    // reader's slot, and the card monitor reports the card (its handler ends by keeping the serials).
+                    // Handled on the window's thread, every balloon then closes by itself (one shown from a
+                    // monitor's thread never does), and the certificates are listed and put in the store.
+                    Func<bool> balloonShown = () => Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "BalloonWindow" && f.Visible);
+                    Assert.True(SpinWait.SpinUntil(() => { Application.DoEvents(); return Priv.Get<List<string>>(gui, "previousSerials") != null && !balloonShown(); }, 30000));
+                    Assert.Equal(2, Priv.Get<ListView>(gui, "listViewCertificados").Items.Count);
+                    Assert.Equal(2, StoreCount());
+
+                    ReaderMonitor newReaders = Priv.Get<ReaderMonitor>(gui, "readerMonitor");
+                    BRIVIVIAMonitor newCards = Priv.Get<BRIVIVIAMonitor>(gui, "briviviaMonitor");
+                    newReaders.Stop();
+                    newCards.Stop();
+                    SpinWait.SpinUntil(() => { Application.DoEvents(); return !newReaders.monitorthread.IsAlive && !newCards.monitorthread.IsAlive; }, 5000);
+                    Priv.Call(gui, "removeCertificatesOpenedFromStore");
+                    // As Cerrar does: a tray icon left visible keeps the process from ending.
+                    Priv.Get<NotifyIcon>(gui, "systemTrayNotifyIcon").Visible = false;
+                }
+            }).ConfigureAwait(false); // not back through the dialog's context: this thread runs no message loop
             File.WriteAllText(ManagerFixture.NameData, "XXXXX\n");
         }
 
