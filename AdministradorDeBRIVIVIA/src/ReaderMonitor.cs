@@ -2,8 +2,10 @@
  * Watches the module's slot list on a background thread for the reader chosen in SelectDisp, whose
  * description is the text of name.data ("XXXXX" when the choice was put off). When slots of that
  * reader appear, at start too, it sets readerConnected and raises ReaderInserted with them; when they
- * go, it raises ReaderRemoved with an empty list. Stop only clears the flag the loop tests; a loop also
- * ends once Start has given its place to a new thread.
+ * go, it raises ReaderRemoved with an empty list. Its first look comes a second after Start: under Mono a
+ * form that starts it in its Load owns its handle's thread only once Load has returned, and an earlier
+ * event would be handled on this thread. Stop only clears the flag the loop tests; a loop also ends once
+ * Start has given its place to a new thread.
  */
 using System;
 using System.Collections.Generic;
@@ -59,6 +61,7 @@ namespace AdministradorDeBRIVIVIA
         private void StartMonitor()
         {
             monitoring = true;
+            Thread.Sleep( 1000 );
             while( monitoring && monitorthread == Thread.CurrentThread )
             {
                 try
