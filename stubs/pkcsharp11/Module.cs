@@ -1,7 +1,8 @@
 /*
  * Replaces the PKCS#11 wrapper library (namespace pkcsharp11) with the members the manager calls:
  * a module and its slots, tokens and sessions. The work is handed on to Pkcs11Interop; its errors come
- * out as TokenException with the PKCS#11 return value.
+ * out as TokenException with the PKCS#11 return value, and a call after Finalize_ as CKR_CRYPTOKI_NOT_INITIALIZED,
+ * as a finalized module answers.
  */
 using System;
 using System.Linq;
@@ -34,6 +35,10 @@ namespace pkcsharp11
             catch (Pkcs11Exception ex)
             {
                 throw new TokenException((CKR)(ulong)ex.RV);
+            }
+            catch (ObjectDisposedException)
+            {
+                throw new TokenException((CKR)(ulong)Net.Pkcs11Interop.Common.CKR.CKR_CRYPTOKI_NOT_INITIALIZED);
             }
         }
 
